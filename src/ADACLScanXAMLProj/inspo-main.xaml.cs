@@ -1,0 +1,12 @@
+using System.Windows;
+
+
+namespace ADACLScanXAMLProj
+
+{
+
+    public partial class MainWindow : Window
+    {
+    }
+
+}

@@ -1,0 +1,7 @@
+namespace ADPermissionsReporter.Dialogs
+{
+    public class DialogResultBase
+    {
+        public DialogResult DialogResult { get; set; }
+    }
+}

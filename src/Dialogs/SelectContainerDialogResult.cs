@@ -1,0 +1,10 @@
+using ADPermissionsReporter.Models;
+using System.Collections.Generic;
+
+namespace ADPermissionsReporter.Dialogs
+{
+    public class SelectContainerDialogResult : DialogResultBase
+    {
+        public List<LocationItem> Paths { get; set; }
+    }
+}
