@@ -410,7 +410,7 @@ namespace ADPermissionsReporter.ViewModels
                     (Window)owner,
                     "Migrate Credentials",
                     $"This will migrate all credentials to {(StoreCredentialsInDatabase ? "database storage" : "Windows Credential Manager")}. Continue?",
-                    yes: "Yes", no: "No");
+                    positiveLabel: "Yes", negativeLabel: "No");
 
                 if (confirmResult.DialogResult != DialogResult.Yes)
                     return;

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace ADPermissionsReporter.Views
+{
+    public partial class ProfileView : UserControl
+    {
+        public ProfileView()
+        {
+            InitializeComponent();
+        }
+    }
+}
