@@ -327,7 +327,7 @@ namespace ADPermissionsReporter.Models
 
         private string GetBasicPermissionsString()
         {
-            return "TODO";
+            return string.Join(", ", BasicPermissionsList.Select(p => p.Name));
         }
 
 
