@@ -19,9 +19,6 @@ namespace ADPermissionsReporter
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            // Logging stays off until the Debug setting turns it on.
-            NLog.LogManager.SuspendLogging();
-
             bool useMock = e.Args.Any(a => string.Equals(a, "--mock", StringComparison.OrdinalIgnoreCase));
             var services = new ServiceCollection().AddProgramServices(SQLiteDbContext.DefaultDatabasePath, useMock);
             services.AddSingleton<MainWindow>();

@@ -19,6 +19,9 @@ namespace ADPermissionsReporter
     {
         public static IServiceCollection AddProgramServices(this IServiceCollection services, string databasePath, bool useMock)
         {
+            // Logging starts off; the Debug setting turns it on.
+            if (NLog.LogManager.IsLoggingEnabled())
+                NLog.LogManager.SuspendLogging();
             services.AddLogging(builder =>
             {
                 builder.ClearProviders();

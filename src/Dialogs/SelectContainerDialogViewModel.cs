@@ -49,7 +49,8 @@ namespace ADPermissionsReporter.Dialogs
 
         public Profile CurrentProfile { get; set; }
         public bool MoveToOU { get; set; }
-        public string InfoText { get; set; }
+        [ObservableProperty]
+        private string infoText;
 
         private string domainControllerName = string.Empty;
 

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ADPermissionsReporter.Database;
 using ADPermissionsReporter.Utils;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
@@ -234,17 +235,20 @@ public partial class HistoryViewModel : ViewModelBaseWithId
       }
    }
 
-   private void DeleteReportById(int reportId)
+   // Each delete removes the reports' stored objects, entries and principals with them (the
+   // database cascades from the report).
+   internal void DeleteReportById(int reportId)
    {
+      _db.Reports.Where(r => r.Id == reportId).ExecuteDelete();
    }
 
-   private int DeleteReportsByProfileId(int profileId)
+   internal int DeleteReportsByProfileId(int profileId)
    {
-      return 0;
+      return _db.Reports.Where(r => r.ProfileId == profileId).ExecuteDelete();
    }
 
-   private int DeleteReportsOlderThanDate(DateTime cutoffDate)
+   internal int DeleteReportsOlderThanDate(DateTime cutoffDate)
    {
-      return 0;
+      return _db.Reports.Where(r => r.ReportCreatedDT < cutoffDate).ExecuteDelete();
    }
 }

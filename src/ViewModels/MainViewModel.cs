@@ -524,6 +524,7 @@ namespace ADPermissionsReporter.ViewModels
             LastUsedViewModelId = ActiveVM.ViewModelId;
             ViewModelList.Add(profileVM);
             CreateNewTabButton(profileViewModelId, "New profile", ButtonTypes.Profile);
+            IsLoading = false;
 
 
         }
@@ -557,6 +558,7 @@ namespace ADPermissionsReporter.ViewModels
             LastUsedViewModelId = ActiveVM.ViewModelId;
             ViewModelList.Add(profileVM);
             CreateNewTabButton(profileViewModelId, "Edit profile", ButtonTypes.Profile);
+            IsLoading = false;
         }
 
         /// <summary>
@@ -568,7 +570,30 @@ namespace ADPermissionsReporter.ViewModels
             IsLoading = true;
 
             await Task.Delay(50);
-            Profile cloned = new Profile();
+            Profile cloned = new Profile
+            {
+                DomainName = profile.DomainName,
+                CustomServer = profile.CustomServer,
+                CustomPort = profile.CustomPort,
+                UseCredentials = profile.UseCredentials,
+                CustomLdapFilter = profile.CustomLdapFilter,
+                GroupSimilarPermissions = profile.GroupSimilarPermissions,
+                ScanTarget = profile.ScanTarget,
+                ScanDepth = profile.ScanDepth,
+                ScanEntireDomain = profile.ScanEntireDomain,
+                GetDisplayNames = profile.GetDisplayNames,
+                GetPrimaryMembers = profile.GetPrimaryMembers,
+                GetNestedMembers = profile.GetNestedMembers,
+                GetDirectMembers = profile.GetDirectMembers,
+                GetAccountIsDisabled = profile.GetAccountIsDisabled,
+                EntryPoints = new ObservableCollection<AuditEntryPoint>(profile.EntryPoints.Select(e => new AuditEntryPoint
+                {
+                    ObjectPath = e.ObjectPath,
+                    DisplayName = e.DisplayName,
+                    Type = e.Type,
+                    Added = e.Added
+                }))
+            };
             cloned.Name = profile.Name + " - clone";
 
             profileViewModelId++;
@@ -581,6 +606,7 @@ namespace ADPermissionsReporter.ViewModels
             LastUsedViewModelId = ActiveVM.ViewModelId;
             ViewModelList.Add(profileVM);
             CreateNewTabButton(profileViewModelId, "Clone profile", ButtonTypes.Profile);
+            IsLoading = false;
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for Syncfusion's TreeViewAdv: the stock WPF TreeView. Selecting or expanding an item
+// Stand-in for Syncfusion's TreeViewAdv: the stock WPF TreeView. Selecting an item
 // whose IsLoadOnDemand is set raises LoadOnDemand, so the handler can fill its children, and the
 // selected data item can be bound two-way through SelectedTreeItem.
 using System.Windows;
@@ -68,21 +68,9 @@ namespace Syncfusion.Windows.Tools.Controls
         protected override void OnSelected(RoutedEventArgs e)
         {
             base.OnSelected(e);
-            if (ReferenceEquals(e.OriginalSource, this))
-                RaiseLoadOnDemand();
-        }
-
-        protected override void OnExpanded(RoutedEventArgs e)
-        {
-            base.OnExpanded(e);
-            if (ReferenceEquals(e.OriginalSource, this))
-                RaiseLoadOnDemand();
-        }
-
-        private void RaiseLoadOnDemand()
-        {
-            if (IsLoadOnDemand)
+            if (ReferenceEquals(e.OriginalSource, this) && IsLoadOnDemand)
                 RaiseEvent(new LoadonDemandEventArgs(TreeViewAdv.LoadOnDemandEvent, this));
         }
+
     }
 }
