@@ -8,6 +8,14 @@ namespace ADPermissionsReporter.Utils
 {
     public static class VersionUtils
     {
+        /// <summary>
+        /// Environment variable that points the program at another update server.
+        /// </summary>
+        public const string UpdateServerUrlVariable = "ADPR_UPDATE_SERVER_URL";
+        public const string DefaultUpdateServerUrl = "https://updates.example/get_version.php";
+
+        public static string UpdateServerUrl => Environment.GetEnvironmentVariable(UpdateServerUrlVariable) is { Length: > 0 } url ? url : DefaultUpdateServerUrl;
+
         public static string GetCurrentVersionNumber()
         {
             // FileVersion is null when the file has no version resource. The null-forgiving
@@ -37,7 +45,7 @@ namespace ADPermissionsReporter.Utils
         public static string SendRequest(string version, string userId, bool isPro)
         {
             string appCode = "ADPR";
-            string url = "https://updates.example/get_version.php";
+            string url = UpdateServerUrl;
             using (WebClient client = new())
             {
                 NameValueCollection data = new()
