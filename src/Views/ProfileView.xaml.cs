@@ -1,3 +1,5 @@
+using ADPermissionsReporter.ViewModels;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace ADPermissionsReporter.Views
@@ -7,6 +9,15 @@ namespace ADPermissionsReporter.Views
         public ProfileView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// PasswordBox.Password cannot be bound, so each change is handed to the view model.
+        /// </summary>
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            var box = (PasswordBox)sender;
+            ((ProfileViewModel)DataContext).SetPassword(box.Password);
         }
     }
 }
