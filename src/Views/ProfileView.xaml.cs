@@ -9,6 +9,8 @@ namespace ADPermissionsReporter.Views
         public ProfileView()
         {
             InitializeComponent();
+            // The view is reused when another profile tab opens: its typed password must not carry over.
+            DataContextChanged += (_, _) => PasswordBox.Clear();
         }
 
         /// <summary>
