@@ -1,11 +1,9 @@
-using System.DirectoryServices;
 using System.Text;
 using ADPermissionsReporter.Core;
 using ADPermissionsReporter.Export;
 using ADPermissionsReporter.Models;
 using ADPermissionsReporter.Utils;
 using ClosedXML.Excel;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static ADPermissionsReporter.Export.ExportEngine;
 
@@ -132,7 +130,7 @@ public class ExportTests
     }
 
     /// <summary>
-    /// A small report: a domain with two children, a group with two members among the entries.
+    /// The program's mock report.
     /// </summary>
     private static (Report report, List<ADObject> roots) BuildReport()
     {
@@ -141,33 +139,7 @@ public class ExportTests
             Profile = new Profile { Name = "Test profile", DomainName = "example.com" },
             ReportCreatedDT = new DateTime(2026, 1, 2, 3, 4, 0)
         };
-        ADPrincipal Principal(string name, ADObjectType type) => new() { SidString = "S-1-5-21-" + name, DisplayName = name, PrincipalName = "EXAMPLE\\" + name, Type = type };
-        var alice = Principal("Alice", ADObjectType.User);
-        var group = Principal("Domain Admins", ADObjectType.Group);
-        group.GroupMembers = [new GroupMember { Principal = alice }, new GroupMember { Principal = Principal("Bob, \"Ops\"", ADObjectType.User) }];
-        var everyone = Principal("Everyone", ADObjectType.SecurityPrincipal);
-        Permission Entry(ADPrincipal principal, ActiveDirectoryRights rights, bool allow = true, bool inherited = false) => new()
-        {
-            Principal = principal,
-            RawPermissionsInt = (int)rights,
-            AllowOrDeny = allow,
-            IsInherited = inherited,
-            ApplyTo = ApplyToType.ThisObjectAndAllChildren
-        };
-
-        var domain = new ADObject { DistinguishedName = "DC=example,DC=com", ObjectType = ADObjectType.Domain };
-        domain.ACL = [Entry(group, ActiveDirectoryRights.GenericAll), Entry(everyone, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.ListChildren)];
-        var staff = new ADObject { DistinguishedName = "OU=Staff,DC=example,DC=com", ObjectType = ADObjectType.OrgUnit };
-        staff.ACL = [Entry(group, ActiveDirectoryRights.GenericAll, inherited: true), Entry(alice, ActiveDirectoryRights.CreateChild)];
-        var users = new ADObject { DistinguishedName = "CN=Users,DC=example,DC=com", ObjectType = ADObjectType.Container };
-        users.ACL = [Entry(everyone, ActiveDirectoryRights.Delete, allow: false)];
-        domain.AddChildObject(staff);
-        domain.AddChildObject(users);
-
-        var security = new SecurityProcessingService(NullLogger<SecurityProcessingService>.Instance);
-        foreach (var adObject in domain.SelfAndDescendants)
-            security.PopulateGroupMemberPermissions(adObject);
-        return (report, [domain]);
+        return (report, [MockDataGenerator.CreateMockRootObject(report, "DC=example,DC=com")]);
     }
 
     /// <summary>
