@@ -36,6 +36,7 @@ public partial class ReportViewModel : ViewModelBaseWithId
     private readonly UserSettingsHelper _settings;
     private readonly Generator _generator;
     private readonly ExportEngine _exportEngine;
+    private readonly HistoryViewModel _history;
     private CancellationTokenSource? _cancellation;
 
     public event EventHandler? OnExpandErrorLogSplitter;
@@ -73,13 +74,14 @@ public partial class ReportViewModel : ViewModelBaseWithId
     public ObservableRangeCollection<Permission> TableViewItems { get; } = [];
     public ObservableRangeCollection<PrincipalViewItem> PrincipalTree { get; } = [];
 
-    public ReportViewModel(ILogger<ReportViewModel> logger, SQLiteDbContext db, UserSettingsHelper settings, Generator generator, ExportEngine exportEngine)
+    public ReportViewModel(ILogger<ReportViewModel> logger, SQLiteDbContext db, UserSettingsHelper settings, Generator generator, ExportEngine exportEngine, HistoryViewModel history)
     {
         _log = logger;
         _db = db;
         _settings = settings;
         _generator = generator;
         _exportEngine = exportEngine;
+        _history = history;
         ErrorsCollection.CollectionChanged += ErrorsCollection_CollectionChanged;
     }
 
@@ -203,6 +205,8 @@ public partial class ReportViewModel : ViewModelBaseWithId
         await SelectedReport!.SaveAsync(_db, ReportTree);
         IsSaved = true;
         StatusMessage = "Report saved.";
+        // The history lists the new report.
+        _history.RefreshDataCommand.Execute(null);
     }
 
     partial void OnSelectedObjectChanged(ADObject? value)

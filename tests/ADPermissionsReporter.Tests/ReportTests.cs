@@ -45,6 +45,8 @@ public class ReportTests
         Assert.All(report.PrincipalTree, row => Assert.Equal(entries.Count(e => e.Principal.SidString == row.Principal.SidString), row.PermissionCount));
 
         Assert.True(report.IsSaved);
+        var listed = Assert.Single(program.Get<HistoryViewModel>().ReportHistoryTree);
+        Assert.Equal(report.SelectedReport!.Id, Assert.Single(listed.Children).ReportId);
         var loaded = program.Get<ReportViewModel>();
         await loaded.LoadReportAsync(report.SelectedReport!.Id);
 
