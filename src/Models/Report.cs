@@ -4,6 +4,7 @@ using ADPermissionsReporter.Utils;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.Collections.Concurrent;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace ADPermissionsReporter.Models
 {
@@ -41,7 +42,7 @@ namespace ADPermissionsReporter.Models
         /// <summary>
         /// The objects the walks started from.
         /// </summary>
-        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        [NotMapped]
         public IEnumerable<ADObject> RootObjects => Objects.Where(o => o.Parent == null);
 
         /// <summary>
