@@ -94,7 +94,7 @@ namespace ADPermissionsReporter.Utils
                 if (response is null || !response.Ok || response.License is null)
                     return new RegistrationResult { Ok = false, Message = response?.Message ?? string.Empty };
 
-                Store(JsonSerializer.Serialize(response.License));
+                Store(UserSetting.Option.LicenseData, JsonSerializer.Serialize(response.License));
                 return new RegistrationResult { Ok = true, Message = response.Message ?? string.Empty };
             }
             catch (Exception ex)
@@ -104,16 +104,32 @@ namespace ADPermissionsReporter.Utils
             }
         }
 
-        private void Store(string licenseData)
+        private void Store(UserSetting.Option option, string value)
         {
-            var setting = _db.UserSettings.FirstOrDefault(x => x.Id == UserSetting.Option.LicenseData);
+            var setting = _db.UserSettings.FirstOrDefault(x => x.Id == option);
             if (setting is null)
-                _db.UserSettings.Add(new UserSetting { Id = UserSetting.Option.LicenseData, Value = licenseData });
+                _db.UserSettings.Add(new UserSetting { Id = option, Value = value });
             else
-                setting.Value = licenseData;
+                setting.Value = value;
             _db.SaveChanges();
         }
 
-        private string UserID => _db.UserSettings.FirstOrDefault(x => x.Id == UserSetting.Option.UserID)?.Value ?? string.Empty;
+        /// <summary>
+        /// The program's user ID, made and stored on first use as MainViewModel and SettingsViewModel
+        /// do, since a registration may come before either has asked for it.
+        /// </summary>
+        private string UserID
+        {
+            get
+            {
+                var userID = _db.UserSettings.FirstOrDefault(x => x.Id == UserSetting.Option.UserID)?.Value;
+                if (userID is null)
+                {
+                    userID = Guid.NewGuid().ToString("N");
+                    Store(UserSetting.Option.UserID, userID);
+                }
+                return userID;
+            }
+        }
     }
 }
