@@ -1,4 +1,5 @@
 using ADPermissionsReporter.ViewModels;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -12,6 +13,11 @@ namespace ADPermissionsReporter
     {
         private readonly MainViewModel _viewModel;
 
+        /// <summary>
+        /// Each open screen's own view, kept while its tab is open.
+        /// </summary>
+        private readonly Dictionary<int, FrameworkElement> _views = new();
+
         public MainWindow(MainViewModel viewModel)
         {
             InitializeComponent();
@@ -19,6 +25,29 @@ namespace ADPermissionsReporter
             DataContext = viewModel;
             viewModel.OnNewTab += ViewModel_OnNewTab;
             viewModel.OnRemoveTab += ViewModel_OnRemoveTab;
+            viewModel.PropertyChanged += ViewModel_PropertyChanged;
+            ShowActiveView();
+        }
+
+        private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(MainViewModel.ActiveVM))
+                ShowActiveView();
+        }
+
+        /// <summary>
+        /// Shows the active screen's view, made from its DataTemplate on the screen's first visit.
+        /// </summary>
+        private void ShowActiveView()
+        {
+            var vm = _viewModel.ActiveVM;
+            if (vm is not null && !_views.ContainsKey(vm.ViewModelId))
+            {
+                var view = (FrameworkElement)((DataTemplate)FindResource(new DataTemplateKey(vm.GetType()))).LoadContent();
+                view.DataContext = vm;
+                _views[vm.ViewModelId] = view;
+            }
+            ActiveScreen.Content = vm is null ? null : _views[vm.ViewModelId];
         }
 
         private void ViewModel_OnNewTab(object? sender, NewTabEventArgs e)
@@ -55,6 +84,7 @@ namespace ADPermissionsReporter
 
         private void ViewModel_OnRemoveTab(object? sender, RemoveTabEventArgs e)
         {
+            _views.Remove(e.ActionViewModelId);
             var tabButton = TabButtons.Children.OfType<RadioButton>().FirstOrDefault(b => Equals(b.Tag, e.ActionViewModelId));
             if (tabButton is not null)
                 TabButtons.Children.Remove(tabButton);

@@ -533,7 +533,7 @@ namespace ADPermissionsReporter.ViewModels
         {
             OpenHome();
             CloseTab(e.ActionViewModelId);
-            if (e.NewProfielId > 0 && ActiveVM is HomeViewModel homeVM)
+            if (e.NewProfielId > 0 && ViewModelList.FirstOrDefault(x => x.ViewModelId == HomeViewModelId) is HomeViewModel homeVM)
             {
                 homeVM.RefreshProfileList(e.NewProfielId);
             }
@@ -713,8 +713,8 @@ namespace ADPermissionsReporter.ViewModels
 
             if (isCurrentTab)
             {
-                int switchToId = LastUsedViewModelId > 0 ? LastUsedViewModelId : HomeViewModelId;
-                SwitchActiveActionsAsync(LastUsedViewModelId > 0 ? LastUsedViewModelId : HomeViewModelId); // set last or home tab
+                int switchToId = ViewModelList.Any(x => x.ViewModelId == LastUsedViewModelId) ? LastUsedViewModelId : HomeViewModelId;
+                SwitchActiveActionsAsync(switchToId); // set last or home tab
 
                 if (switchToId == HomeViewModelId)
                 {

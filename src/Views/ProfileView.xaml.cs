@@ -9,8 +9,6 @@ namespace ADPermissionsReporter.Views
         public ProfileView()
         {
             InitializeComponent();
-            // The view is reused when another profile tab opens: its typed password must not carry over.
-            DataContextChanged += (_, _) => PasswordBox.Clear();
         }
 
         /// <summary>
@@ -19,7 +17,7 @@ namespace ADPermissionsReporter.Views
         private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
         {
             var box = (PasswordBox)sender;
-            ((ProfileViewModel)DataContext).SetPassword(box.Password);
+            (DataContext as ProfileViewModel)?.SetPassword(box.Password);
         }
     }
 }
