@@ -58,8 +58,10 @@ namespace ADPermissionsReporter.Core
             var accountOperators = Principal("S-1-5-32-548", "Account Operators", ADObjectType.Group, "BUILTIN");
 
             // A nested member names the group it is a direct member of, as the real flattening does.
+            // The principals are shared by every entry point of the report, so a member is added once.
             void Member(ADPrincipal group, ADPrincipal member, GroupMembershipType type, ADPrincipal? via = null)
             {
+                if (group.GroupMembers.Any(m => m.Principal == member)) return;
                 group.GroupMembers.Add(new GroupMember { MembershipType = type, ParentGroupName = (via ?? group).DomainAndUsername, Principal = member });
                 report._cache._GroupMembersCache.TryAdd(group.SidString, group.GroupMembers);
             }

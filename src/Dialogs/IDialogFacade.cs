@@ -11,9 +11,6 @@ namespace ADPermissionsReporter.Dialogs
         DialogResultBase ShowUpdateDialog(Window owner, NewVersionInfo versionInfo);
         DialogResultBase ShowYesNoQuestionDialog(Window owner, string title, string question, string positiveLabel = "Yes", string negativeLabel = "No", bool showAskLater = false);
         SelectContainerDialogResult ShowSelectContainerDialog(Window owner, Profile profile, bool onlyOneLocation = false);
-        void ShowMessage(string title, string message);
-        bool ShowYesNoDialog(string title, string message);
-        void ShowError(string title, string message);
         DialogResultBase ShowRegisterLicenseDialog(Window owner);
     }
 }

@@ -86,15 +86,14 @@ namespace ADPermissionsReporter.Utils
                 {
                     { "app", "ADPR" },
                     { "action", action },
-                    { "key", key },
-                    { "user", UserID }
+                    { "key", key }
                 };
                 var body = System.Text.Encoding.UTF8.GetString(client.UploadValues(ServerUrl, data));
                 var response = JsonSerializer.Deserialize<ServerResponse>(body);
                 if (response is null || !response.Ok || response.License is null)
                     return new RegistrationResult { Ok = false, Message = response?.Message ?? string.Empty };
 
-                Store(UserSetting.Option.LicenseData, JsonSerializer.Serialize(response.License));
+                Store(JsonSerializer.Serialize(response.License));
                 return new RegistrationResult { Ok = true, Message = response.Message ?? string.Empty };
             }
             catch (Exception ex)
@@ -104,32 +103,14 @@ namespace ADPermissionsReporter.Utils
             }
         }
 
-        private void Store(UserSetting.Option option, string value)
+        private void Store(string licenseData)
         {
-            var setting = _db.UserSettings.FirstOrDefault(x => x.Id == option);
+            var setting = _db.UserSettings.FirstOrDefault(x => x.Id == UserSetting.Option.LicenseData);
             if (setting is null)
-                _db.UserSettings.Add(new UserSetting { Id = option, Value = value });
+                _db.UserSettings.Add(new UserSetting { Id = UserSetting.Option.LicenseData, Value = licenseData });
             else
-                setting.Value = value;
+                setting.Value = licenseData;
             _db.SaveChanges();
-        }
-
-        /// <summary>
-        /// The program's user ID, made and stored on first use as MainViewModel and SettingsViewModel
-        /// do, since a registration may come before either has asked for it.
-        /// </summary>
-        private string UserID
-        {
-            get
-            {
-                var userID = _db.UserSettings.FirstOrDefault(x => x.Id == UserSetting.Option.UserID)?.Value;
-                if (userID is null)
-                {
-                    userID = Guid.NewGuid().ToString("N");
-                    Store(UserSetting.Option.UserID, userID);
-                }
-                return userID;
-            }
         }
     }
 }

@@ -216,7 +216,8 @@ public partial class ReportViewModel : ViewModelBaseWithId
 
     partial void OnSelectedPrincipalChanged(PrincipalViewItem? value)
     {
-        PrincipalDetails.AddRange(value is null ? [] : GroupEntries(value.Permissions), true);
+        // Similar entries are grouped within each object only, as the tree's pane does for its one object.
+        PrincipalDetails.AddRange(value is null ? [] : value.Permissions.GroupBy(p => p.Object).SelectMany(GroupEntries).ToList(), true);
     }
 
     /// <summary>

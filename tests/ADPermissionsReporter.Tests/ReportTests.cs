@@ -43,6 +43,12 @@ public class ReportTests
         await report.GeneratePrincipalView();
         Assert.Equal(entries.Select(e => e.Principal.SidString).Distinct().Count(), report.PrincipalTree.Count);
         Assert.All(report.PrincipalTree, row => Assert.Equal(entries.Count(e => e.Principal.SidString == row.Principal.SidString), row.PermissionCount));
+        // With GroupSimilarPermissions on, a new profile's default, the pane keeps every object of the principal.
+        foreach (var row in report.PrincipalTree)
+        {
+            report.SelectedPrincipal = row;
+            Assert.Equal(row.Permissions.Select(p => p.Object).Distinct(), report.PrincipalDetails.Select(p => p.Object).Distinct());
+        }
 
         Assert.True(report.IsSaved);
         var listed = Assert.Single(program.Get<HistoryViewModel>().ReportHistoryTree);
@@ -53,6 +59,26 @@ public class ReportTests
         var loadedObjects = Assert.Single(loaded.ReportTree).SelfAndDescendants.ToList();
         Assert.Equal(objects.Select(o => o.DistinguishedName), loadedObjects.Select(o => o.DistinguishedName));
         Assert.Equal(objects.Select(Entries), loadedObjects.Select(Entries));
+    }
+
+    [Fact]
+    public async Task ProfileWithTwoEntryPointsListsEachGroupMemberOnce()
+    {
+        using var program = new TestProgram(useMock: true);
+        var profile = AddProfile(program);
+        profile.ScanEntireDomain = false;
+        profile.EntryPoints.Add(new AuditEntryPoint { ObjectPath = "OU=Sales,DC=syverio,DC=local" });
+        profile.EntryPoints.Add(new AuditEntryPoint { ObjectPath = "OU=IT,DC=syverio,DC=local" });
+        program.Db.SaveChanges();
+        var report = program.Get<ReportViewModel>();
+
+        await report.GenerateReportAsync(profile);
+
+        Assert.Equal(2, report.ReportTree.Count);
+        var groups = report.ReportTree.SelectMany(r => r.SelfAndDescendants).SelectMany(o => o.ACL)
+            .Select(a => a.Principal).Where(p => p.GroupMembers.Count > 0).Distinct().ToList();
+        Assert.NotEmpty(groups);
+        Assert.All(groups, g => Assert.Equal(g.GroupMembers.Select(m => m.Principal.SidString).Distinct().Count(), g.GroupMembers.Count));
     }
 
     [Fact]
