@@ -612,8 +612,14 @@ namespace ADPermissionsReporter.Core
                                         ObjectType = ADObjectType.Container
                                     };
 
-                                    foreach (SearchResult result in results)
+                                    // A match inside another match's subtree is read with that
+                                    // subtree, so it is not added again under the root.
+                                    var matches = results.Cast<SearchResult>().ToList();
+                                    var matchedNames = matches.Select(m => Convert.ToString(m.Properties["distinguishedName"][0])).ToList();
+                                    foreach (SearchResult result in matches)
                                     {
+                                        var resultName = Convert.ToString(result.Properties["distinguishedName"][0]);
+                                        if (matchedNames.Any(n => resultName.EndsWith("," + n, StringComparison.OrdinalIgnoreCase))) continue;
                                         using (var resultDE = result.GetDirectoryEntry())
                                         {
                                             // Each match's entry is disposed once its subtree has

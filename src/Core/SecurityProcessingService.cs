@@ -812,7 +812,7 @@ namespace ADPermissionsReporter.Core
                                 }
                             }
 
-                            if (principalDetails.Type == ADObjectType.Group)
+                            if (principalDetails.Type == ADObjectType.Group && GetGroupMembers)
                             {
                                 try
                                 {

@@ -204,8 +204,11 @@ namespace ADPermissionsReporter.Dialogs
 
             try
             {
-                var actDir = Domain.GetDomain(CurrentProfile.GetContext());
-                domainControllerName = actDir.FindDomainController().Name;
+                using var actDir = Domain.GetDomain(CurrentProfile.GetContext());
+                using (var domainController = actDir.FindDomainController())
+                {
+                    domainControllerName = domainController.Name;
+                }
 
                 using (var rootDSE = actDir.GetDirectoryEntry())
                 {
@@ -250,7 +253,7 @@ namespace ADPermissionsReporter.Dialogs
             dn += ",";
             for (var count = 0; count < dn.Length; count++)
             {
-                if (dn[count] == ',' && dn[count - 1] != '\\')
+                if (dn[count] == ',' && (count - dn[..count].TrimEnd('\\').Length) % 2 == 0)
                 {
                     ret.Add(dn.Substring(current, count - current));
                     current = count + 1;

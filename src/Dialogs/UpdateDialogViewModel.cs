@@ -97,9 +97,16 @@ namespace ADPermissionsReporter.Dialogs
             var state = (WebClient)sender;
             state.DownloadProgressChanged -= OnDownloadProgressChanged;
             state.DownloadFileCompleted -= OnDownloadComplete;
+            state.Dispose();
 
             if (e.Error != null)
-                throw e.Error;
+            {
+                _log.LogError(e.Error, "Failed to download the update");
+                CanInstall = true;
+                IsInstalling = false;
+                MessageBox.Show($"Error downloading update: {e.Error.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             if (e.Cancelled)
                 Application.Current.Shutdown(1);
 

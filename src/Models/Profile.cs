@@ -111,12 +111,12 @@ public partial class Profile : ObservableObject
     private DirectoryContext GetContext(string password)
     {
         // Only an IP literal selects DirectoryServer; a host name in CustomServer is treated as a
-        // domain. An empty CustomServer is not null, so it still replaces DomainName.
-        var directoryContextType = (IPAddress.TryParse(CustomServer ?? DomainName, out _))
+        // domain. An empty CustomServer leaves DomainName in use.
+        var directoryServer = string.IsNullOrEmpty(CustomServer) ? DomainName : CustomServer;
+
+        var directoryContextType = (IPAddress.TryParse(directoryServer, out _))
           ? DirectoryContextType.DirectoryServer
           : DirectoryContextType.Domain;
-
-        var directoryServer = CustomServer ?? DomainName;
 
         if (UseCredentials)
         {

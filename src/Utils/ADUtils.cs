@@ -28,7 +28,7 @@ namespace ADPermissionsReporter.Utils
 				logger.LogDebug("Current domain: {DomainName}", currentDomain.Name);
 
 				// Get forest domains
-				var forest = currentDomain.Forest;
+				using var forest = currentDomain.Forest;
 				if (forest != null)
 				{
 					// Add all domains in the forest
@@ -62,7 +62,7 @@ namespace ADPermissionsReporter.Utils
 							try
 							{
 								// Skip if we can't access the domain
-								if (!await IsDomainAccessibleAsync(trust.TargetName))
+								if (!await IsDomainAccessibleAsync(trust.TargetName, credentials))
 								{
 									continue;
 								}
@@ -93,12 +93,14 @@ namespace ADPermissionsReporter.Utils
 			return domainList.Select(x => x).OrderBy(x => x).ToList();
 		}
 
-		private static async Task<bool> IsDomainAccessibleAsync(string domainName)
+		private static async Task<bool> IsDomainAccessibleAsync(string domainName, NetworkCredential? credentials)
 		{
 			Domain? domain = null;
 			try
 			{
-				var context = new DirectoryContext(DirectoryContextType.Domain, domainName);
+				var context = credentials != null
+					? new DirectoryContext(DirectoryContextType.Domain, domainName, credentials.UserName, credentials.Password)
+					: new DirectoryContext(DirectoryContextType.Domain, domainName);
 				domain = await Task.Run(() => Domain.GetDomain(context));
 				// A domain counts as reachable only if a controller can be found; any exception
 				// reports false.
@@ -119,7 +121,7 @@ namespace ADPermissionsReporter.Utils
 			try
 			{
 				using var domain = Domain.GetDomain(context);
-				var root = domain.GetDirectoryEntry();
+				using var root = domain.GetDirectoryEntry();
 				using var searcher = new DirectorySearcher(root)
 				{
 					Filter = $"(objectSid={SidToString(sid)})",

@@ -171,7 +171,8 @@ namespace ADPermissionsReporter.Utils
 
         public static List<String> GetGroupPrimaryMembers(string DomainToSearch, string GroupSid, Boolean ReturnAsSids)
         {
-            using (var DomainEntry = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, DomainToSearch)).GetDirectoryEntry())
+            using (var DomainObject = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, DomainToSearch)))
+            using (var DomainEntry = DomainObject.GetDirectoryEntry())
             {
                 return GetGroupPrimaryMembers(DomainEntry, GroupSid, ReturnAsSids);
             }
@@ -180,7 +181,8 @@ namespace ADPermissionsReporter.Utils
 
         public static Boolean IsGroupUsedAsPrimaryGroup(String DomainToSearch, String GroupSid)
         {
-            using (var DomainEntry = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, DomainToSearch)).GetDirectoryEntry())
+            using (var DomainObject = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, DomainToSearch)))
+            using (var DomainEntry = DomainObject.GetDirectoryEntry())
             {
                 return IsGroupUsedAsPrimaryGroup(DomainEntry, GroupSid);
             }
@@ -793,9 +795,9 @@ namespace ADPermissionsReporter.Utils
             else
             {
                 Int64 RawValue = Convert.ToInt64(Account.Properties[AttributeName][0]);
-                // Values near Int64.MaxValue, such as "never expires", are beyond DateTime's
-                // range, and FromFileTime throws on them.
-                return (RawValue != 0) ? TimeZone.CurrentTimeZone.ToLocalTime(DateTime.FromFileTime(RawValue)) : DateTime.MinValue;
+                // Values beyond DateTime's range, such as Int64.MaxValue for "never expires", give
+                // DateTime.MaxValue.
+                return (RawValue == 0) ? DateTime.MinValue : (RawValue > DateTime.MaxValue.ToFileTimeUtc()) ? DateTime.MaxValue : TimeZone.CurrentTimeZone.ToLocalTime(DateTime.FromFileTime(RawValue));
             }
         }
 
@@ -830,7 +832,7 @@ namespace ADPermissionsReporter.Utils
             {
                 //This attribute is not straightforward to convert to int64, it must be cast to IADsLargeInteger first
                 Int64 RawValue = GetTicksFromIADSLargeInteger((Native.IADsLargeInteger)Account.Properties[AttributeName].Value);
-                return (RawValue != 0) ? TimeZone.CurrentTimeZone.ToLocalTime(DateTime.FromFileTime(RawValue)) : DateTime.MinValue;
+                return (RawValue == 0) ? DateTime.MinValue : (RawValue > DateTime.MaxValue.ToFileTimeUtc()) ? DateTime.MaxValue : TimeZone.CurrentTimeZone.ToLocalTime(DateTime.FromFileTime(RawValue));
             }
         }
 

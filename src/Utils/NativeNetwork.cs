@@ -226,9 +226,9 @@ namespace ADPermissionsReporter.Utils
 
                         return Interfaces;
                     }
-                // 1332 is treated as meaning there are no adapters, so an empty list is returned
+                // ERROR_NO_DATA (232) means there are no adapters, so an empty list is returned
                 // rather than an error.
-                case 1332:
+                case 232:
                     {
                         return Interfaces;
                     }
@@ -244,9 +244,9 @@ namespace ADPermissionsReporter.Utils
         }
         public static void JoinToDomain(string DomainName, string DomainUsername, string DomainPassword, string MachineName)
         {
-            // The first attempt creates the computer account; this call passes null as the server
-            // rather than MachineName.
-            var NativeStatus = ApiDefinitions.NetJoinDomain(null, DomainName, null, DomainUsername, DomainPassword, unchecked((uint)(ApiDefinitions.JoinInitOptions.NETSETUP_ACCT_CREATE | ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED)));
+            // The first attempt creates the computer account on the machine named by MachineName
+            // (null means the local computer).
+            var NativeStatus = ApiDefinitions.NetJoinDomain(MachineName, DomainName, null, DomainUsername, DomainPassword, unchecked((uint)(ApiDefinitions.JoinInitOptions.NETSETUP_ACCT_CREATE | ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED)));
 
             // if account already exists try using unsecure join
             if (NativeStatus == ApiDefinitions.NET_API_STATUS.NERR_ACCT_EXISTS)
@@ -262,8 +262,8 @@ namespace ADPermissionsReporter.Utils
         }
         public static void RemoveFromDomain(string MachineName, string DomainOrLocalUsername, string DomainOrLocalPassword)
         {
-            // 2u is passed to NetUnjoinDomain as the unjoin options value.
-            var NativeStatus = ApiDefinitions.NetUnjoinDomain(MachineName, DomainOrLocalUsername, DomainOrLocalPassword, 2u);
+            // 4u (NETSETUP_ACCT_DELETE) disables the computer account in the domain.
+            var NativeStatus = ApiDefinitions.NetUnjoinDomain(MachineName, DomainOrLocalUsername, DomainOrLocalPassword, 4u);
             if (NativeStatus != ApiDefinitions.NET_API_STATUS.NERR_SUCCESS)
             {
                 throw new Win32Exception((int)NativeStatus);

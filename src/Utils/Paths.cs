@@ -82,7 +82,7 @@ namespace ADPermissionsReporter.Utils
                 var IndexOfFirstNonEscapedComma = 0;
                 for (int i = 1, loopTo = WorkingName.Length - 1; i <= loopTo; i++)
                 {
-                    if (WorkingName[i] == ',' && WorkingName[i - 1] != '\\')
+                    if (WorkingName[i] == ',' && (i - WorkingName[..i].TrimEnd('\\').Length) % 2 == 0)
                     {
                         IndexOfFirstNonEscapedComma = i;
                         break;
@@ -105,7 +105,7 @@ namespace ADPermissionsReporter.Utils
                 var IndexOfFirstNonEscapedComma = 0;
                 for (int i = 1, loopTo = WorkingName.Length - 1; i <= loopTo; i++)
                 {
-                    if (WorkingName[i] == ',' && WorkingName[i - 1] != '\\')
+                    if (WorkingName[i] == ',' && (i - WorkingName[..i].TrimEnd('\\').Length) % 2 == 0)
                     {
                         IndexOfFirstNonEscapedComma = i;
                         break;
@@ -132,9 +132,9 @@ namespace ADPermissionsReporter.Utils
                 // No more nodes except the pathname
                 return DistinguishedName;
             }
-            // A comma escaped with a backslash is part of a value, so the search moves on to the
-            // next comma.
-            while (DistinguishedName[IndexOfFirstNonEscapedComma - 1] == '\\')
+            // A comma after an odd number of backslashes is escaped and part of a value, so the
+            // search moves on to the next comma.
+            while ((IndexOfFirstNonEscapedComma - DistinguishedName[..IndexOfFirstNonEscapedComma].TrimEnd('\\').Length) % 2 == 1)
             {
                 IndexOfFirstNonEscapedComma = DistinguishedName.IndexOf(",", IndexOfFirstNonEscapedComma + 1);
                 if (IndexOfFirstNonEscapedComma == -1)
@@ -155,7 +155,7 @@ namespace ADPermissionsReporter.Utils
             var IndexOfFirstNonEscapedComma = 0;
             for (int i = 1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
             {
-                if (FullDistinguishedName[i] == ',' && FullDistinguishedName[i - 1] != '\\')
+                if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
                 {
                     IndexOfFirstNonEscapedComma = i;
                     break;
@@ -182,7 +182,7 @@ namespace ADPermissionsReporter.Utils
             var IndexOfFirstCommaAfterNames = 0;
             for (int i = 1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
             {
-                if (FullDistinguishedName[i] == ',' && FullDistinguishedName[i - 1] != '\\')
+                if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
                 {
                     IndexOfFirstNonEscapedComma = i;
                     break;
@@ -201,7 +201,7 @@ namespace ADPermissionsReporter.Utils
                 // 3" skips the next prefix the same way.
                 for (int i = loopTo1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
                 {
-                    if (FullDistinguishedName[i] == ',' && FullDistinguishedName[i - 1] != '\\')
+                    if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
                     {
                         // The case-sensitive match on ",DC=" marks where the domain parts begin,
                         // as long as no ",CN=" follows.

@@ -309,9 +309,8 @@ namespace ADPermissionsReporter.Utils
             try
             {
                 emailSettings.SMTPAddress = SMTPServer;
-                // int.Parse throws on an unset or non-numeric port. The catch then returns the
-                // object with only SMTPAddress set and the rest left at their defaults.
-                emailSettings.Port = int.Parse(SMTPServerPort!);
+                // An unset or non-numeric port leaves Port at its default.
+                if (int.TryParse(SMTPServerPort, out var port)) emailSettings.Port = port;
                 emailSettings.SSL = SMTPServerUseSSL;
                 emailSettings.Username = SMTPUserName;
                 emailSettings.PasswordCrypted = SMTPUserPass;

@@ -180,8 +180,9 @@ public partial class HistoryViewModel : ViewModelBaseWithId
    [RelayCommand]
    private void RefreshData()
    {
-      LoadReportHistory();
+      // Set first, so an error from the load replaces it.
       StatusMessage = "Report history refreshed.";
+      LoadReportHistory();
    }
 
    private void LoadReportHistory()

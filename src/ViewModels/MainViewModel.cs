@@ -384,10 +384,15 @@ namespace ADPermissionsReporter.ViewModels
 
             webClient.DownloadProgressChanged -= OnDownloadProgressChanged;
             webClient.DownloadFileCompleted -= OnDownloadComplete;
+            webClient.Dispose();
 
             if (e.Error != null)
             {
-                throw e.Error;
+                _log.LogError(e.Error, "Failed to download the update");
+                CanInstall = true;
+                IsInstalling = false;
+                System.Windows.MessageBox.Show($"Error downloading update: {e.Error.Message}", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                return;
             }
 
             if (e.Cancelled)

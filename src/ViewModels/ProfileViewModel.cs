@@ -195,6 +195,14 @@ public partial class ProfileViewModel : ViewModelBaseWithId
             // An Id of zero or less means the profile has never been saved.
             var isNewProfile = SelectedProfile.Id <= 0;
 
+            // Only a new profile needs a typed password. An existing one may keep the stored
+            // password. This is checked before a new profile is first saved.
+            if (UseCredentials && isNewProfile && !HasExistingPassword && string.IsNullOrEmpty(newPassword))
+            {
+                ValidationMessage = "Password is required for new profile";
+                return;
+            }
+
             if (isNewProfile)
             {
                 // A new profile is saved here first so the database assigns its Id, which the
@@ -205,14 +213,6 @@ public partial class ProfileViewModel : ViewModelBaseWithId
             // Update credentials if needed
             if (UseCredentials)
             {
-                // Only a new profile needs a typed password. An existing one may keep the stored
-                // password.
-                if (isNewProfile && !HasExistingPassword && string.IsNullOrEmpty(newPassword))
-                {
-                    ValidationMessage = "Password is required for new profile";
-                    return;
-                }
-
                 SaveCredentials();
             }
             else
@@ -539,11 +539,11 @@ public partial class ProfileViewModel : ViewModelBaseWithId
 
     private AuditEntryPointType GetEntryPointType(LocationItem location)
     {
-        // OU= is tested first and matches anywhere in the name. "CN=Users,DC=corp" gives
-        // Container, while "CN=X,OU=Sales,DC=corp" gives OrganizationalUnit.
-        if (location.DistinguishedName.Contains("OU="))
+        // The leading component decides. "CN=Users,DC=corp" and "CN=X,OU=Sales,DC=corp" give
+        // Container, while "OU=Sales,DC=corp" gives OrganizationalUnit.
+        if (location.DistinguishedName.StartsWith("OU="))
             return AuditEntryPointType.OrganizationalUnit;
-        if(location.DistinguishedName.Contains("CN="))
+        if(location.DistinguishedName.StartsWith("CN="))
             return AuditEntryPointType.Container;
         return AuditEntryPointType.DomainObject;
     }

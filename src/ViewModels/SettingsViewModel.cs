@@ -421,6 +421,7 @@ namespace ADPermissionsReporter.ViewModels
                 // that do have stored data.
                 var profiles = _db.Profiles.Include(p => p.Credential).ToList();
                 int migratedCount = 0;
+                var movedToDatabase = new List<int>();
 
                 foreach (var profile in profiles)
                 {
@@ -457,8 +458,8 @@ namespace ADPermissionsReporter.ViewModels
                                 });
                             }
 
-                            // Remove from Credential Manager
-                            CredentialManager.RemoveCredentials($"ADPermissionsReporter:{profile.Id}");
+                            // Removed from Credential Manager once the database save below succeeds
+                            movedToDatabase.Add(profile.Id);
                             migratedCount++;
                         }
                     }
@@ -485,6 +486,10 @@ namespace ADPermissionsReporter.ViewModels
                 // All database changes from the loop are written in one SaveChanges call after
                 // every profile has been processed.
                 _db.SaveChanges();
+                foreach (var profileId in movedToDatabase)
+                {
+                    CredentialManager.RemoveCredentials($"ADPermissionsReporter:{profileId}");
+                }
                 // The settings helper is told only after the database write succeeds. An exception
                 // before this point goes to the catch block and skips it.
                 _userSettings.OnCredentialStorageChanged();

@@ -61,6 +61,10 @@ public class ProfileTests
         editor.SaveProfileCommand.Execute(null);
         Assert.Equal("Username is required when using credentials", editor.ValidationMessage);
 
+        editor.Username = @"CORP\auditor";
+        editor.SaveProfileCommand.Execute(null);
+        Assert.Equal("Password is required for new profile", editor.ValidationMessage);
+
         using var db = program.NewContext();
         Assert.Empty(db.Profiles);
     }

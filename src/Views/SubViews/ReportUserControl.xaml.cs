@@ -35,6 +35,7 @@ public partial class ReportUserControl : UserControl
       // Subscription to the view model's splitter events waits for Loaded, because DataContext may
       // not be set yet when the constructor runs.
       Loaded += ReportUserControl_Loaded;
+      Unloaded += ReportUserControl_Unloaded;
 
       // Get logger from service provider at runtime
       try
@@ -55,6 +56,14 @@ public partial class ReportUserControl : UserControl
    {
       ((ReportViewModel)DataContext).OnCollapseErrorLogSplitter += ReportUserControl_OnCollapseErrorLogSplitter;
       ((ReportViewModel)DataContext).OnExpandErrorLogSplitter += ReportUserControl_OnExpandErrorLogSplitter;
+   }
+
+   // Loaded runs again each time the control is shown, so the handlers are released when it is
+   // hidden.
+   private void ReportUserControl_Unloaded(object sender, RoutedEventArgs e)
+   {
+      ((ReportViewModel)DataContext).OnCollapseErrorLogSplitter -= ReportUserControl_OnCollapseErrorLogSplitter;
+      ((ReportViewModel)DataContext).OnExpandErrorLogSplitter -= ReportUserControl_OnExpandErrorLogSplitter;
    }
 
    private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
