@@ -332,6 +332,8 @@ namespace ADPermissionsReporter.Core
                     // changes only this permission's principal, not an instance that other
                     // permissions or the service's principal cache may also hold.
                     Perm.Principal = Perm.Principal.Copy();
+                    // The member rows are built again below from the trimmed list.
+                    Perm.GroupMemberPermissions.Clear();
 
                     // With all three membership kinds turned off, the list is emptied rather than
                     // set to null, so later readers still see a list with no entries.
@@ -359,6 +361,8 @@ namespace ADPermissionsReporter.Core
                     }
                 }
             }
+
+            _securityService.PopulateGroupMemberPermissions(currentObject);
 
             // Only the starting object has no parent. Every other object is linked into the tree
             // here, after its permissions and owner are filled in.
@@ -474,6 +478,7 @@ namespace ADPermissionsReporter.Core
                             // Copied before trimming so the change stays local to this
                             // permission's principal.
                             Perm.Principal = Perm.Principal.Copy();
+                            Perm.GroupMemberPermissions.Clear();
 
                             if (_profile.GetDirectMembers == false && _profile.GetNestedMembers == false && _profile.GetPrimaryMembers == false)
                             {
@@ -495,6 +500,8 @@ namespace ADPermissionsReporter.Core
                             }
                         }
                     }
+
+                    _securityService.PopulateGroupMemberPermissions(CurrentObject);
 
                     if (Parent != null)
                     {
@@ -627,8 +634,8 @@ namespace ADPermissionsReporter.Core
                                             RecursiveGetADObjects(resultDE, filteredRoot, SchemaRoot, ExtRightsRoot);
                                         }
                                     }
-                                    // Returns without the final cancellation check, so a cancelled
-                                    // custom-filter run can return a partly filled root.
+                                    // Cancellation after the walk yields null instead of a partial tree.
+                                    if (CancelReport == true) return null;
                                     return filteredRoot;
                                 }
                             }

@@ -163,7 +163,7 @@ namespace ADPermissionsReporter.Core
 
             if (rule.InheritedObjectType != Guid.Empty)
             {
-                ace.ApplyTo = (rule.InheritanceType == ActiveDirectorySecurityInheritance.All || rule.InheritanceType == ActiveDirectorySecurityInheritance.SelfAndChildren) ? ApplyToType.ThisObjectAndAllChildren : ApplyToType.ChildrenOnly;
+                ace.ApplyTo = (rule.InheritanceType == ActiveDirectorySecurityInheritance.All || rule.InheritanceType == ActiveDirectorySecurityInheritance.SelfAndChildren) ? ApplyToType.ThisObjectAndSpecificChildClass : ApplyToType.SpecificClassOnly;
                 ADSchemaEntry schemaEntry = GetClassFromSchemaGuid(rule.InheritedObjectType.ToString(), schemaRoot, currentLdapPath);
                 if (schemaEntry != null)
                 {

@@ -5,6 +5,7 @@ using System.Windows;
 using AdysTech.CredentialManager;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.DirectoryServices;
 using ADPermissionsReporter.Database;
@@ -444,10 +445,37 @@ public partial class ProfileViewModel : ViewModelBaseWithId
     [RelayCommand]
     private void Cancel()
     {
+        DiscardChanges();
         OnProfileSaved?.Invoke(null, new RemoveTabEventArgs()
         {
-            ActionViewModelId = ViewModelId
+            ActionViewModelId = ViewModelId,
+            NewProfielId = SelectedProfile?.Id ?? 0
         });
+    }
+
+    /// <summary>
+    /// Undoes unsaved edits to a stored profile and its entry points, so that a later save of the
+    /// shared database context does not store them.
+    /// </summary>
+    public void DiscardChanges()
+    {
+        if (SelectedProfile is not { Id: > 0 } profile)
+            return;
+        foreach (var entry in _db.ChangeTracker.Entries<AuditEntryPoint>().Where(e => e.Entity.ProfileId == profile.Id).ToList())
+        {
+            if (entry.State == EntityState.Added)
+            {
+                entry.State = EntityState.Detached;
+                profile.EntryPoints.Remove(entry.Entity);
+            }
+            else
+            {
+                entry.Reload();
+                if (!profile.EntryPoints.Contains(entry.Entity))
+                    profile.EntryPoints.Add(entry.Entity);
+            }
+        }
+        _db.Entry(profile).Reload();
     }
     public async Task LoadDomainsAsync()
     {
@@ -486,6 +514,7 @@ public partial class ProfileViewModel : ViewModelBaseWithId
             // Create a copy of profile for the dialog to use
             var dialogProfile = new Profile
             {
+                Id = SelectedProfile.Id,
                 DomainName = SelectedProfile.DomainName,
                 CustomServer = SelectedProfile.CustomServer,
                 CustomPort = SelectedProfile.CustomPort,

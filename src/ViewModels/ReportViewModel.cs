@@ -137,6 +137,11 @@ public partial class ReportViewModel : ViewModelBaseWithId
                 StatusMessage = "Report cancelled.";
                 return;
             }
+            // A view opened while the report was generating is built again with every entry point.
+            if (TableViewItems.Count > 0)
+                await GenerateTableView();
+            if (PrincipalTree.Count > 0)
+                await GeneratePrincipalView();
             StatusMessage = "Report finished.";
             if (_settings.AutoSaveReports)
                 await SaveReportAsync();

@@ -1,6 +1,7 @@
 using ADPermissionsReporter.Models;
 using ADPermissionsReporter.Utils;
 using ADPermissionsReporter.ViewModels;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace ADPermissionsReporter.Tests;
@@ -37,6 +38,19 @@ public class ProfileTests
         Assert.True(reopened.UseCredentials);
         Assert.Equal(@"CORP\auditor", reopened.Username);
         Assert.True(reopened.HasExistingPassword);
+
+        // Cancelled edits are undone and not stored by a later save.
+        listed.Name = "Renamed";
+        listed.EntryPoints.Clear();
+        listed.EntryPoints.Add(new AuditEntryPoint { ProfileId = savedId, ObjectPath = "OU=IT,DC=corp,DC=local", DisplayName = "IT" });
+        reopened.CancelCommand.Execute(null);
+        program.Get<UserSettingsHelper>().LastUsedProfileId = savedId;
+        using var db = program.NewContext();
+        var stored = db.Profiles.Include(p => p.EntryPoints).Single();
+        Assert.Equal("Corp", stored.Name);
+        Assert.Equal("Sales", Assert.Single(stored.EntryPoints).DisplayName);
+        Assert.Equal("Corp", listed.Name);
+        Assert.Equal("Sales", Assert.Single(listed.EntryPoints).DisplayName);
     }
 
     [Fact]

@@ -72,9 +72,13 @@ public class ReportTests
         program.Db.SaveChanges();
         var report = program.Get<ReportViewModel>();
 
-        await report.GenerateReportAsync(profile);
+        var generating = report.GenerateReportAsync(profile);
+        while (report.ReportTree.Count == 0) await Task.Delay(50);
+        await report.GenerateTableView(); // the table is opened before the second entry point is read
+        await generating;
 
         Assert.Equal(2, report.ReportTree.Count);
+        Assert.Equal(report.ReportTree.SelectMany(r => r.SelfAndDescendants).Sum(o => o.ACL.Count), report.TableViewItems.Count);
         var groups = report.ReportTree.SelectMany(r => r.SelfAndDescendants).SelectMany(o => o.ACL)
             .Select(a => a.Principal).Where(p => p.GroupMembers.Count > 0).Distinct().ToList();
         Assert.NotEmpty(groups);
