@@ -332,8 +332,6 @@ namespace ADPermissionsReporter.Core
                     // changes only this permission's principal, not an instance that other
                     // permissions or the service's principal cache may also hold.
                     Perm.Principal = Perm.Principal.Copy();
-                    // The member rows are built again below from the trimmed list.
-                    Perm.GroupMemberPermissions.Clear();
 
                     // With all three membership kinds turned off, the list is emptied rather than
                     // set to null, so later readers still see a list with no entries.
@@ -362,6 +360,7 @@ namespace ADPermissionsReporter.Core
                 }
             }
 
+            // Member rows are built from the trimmed member lists.
             _securityService.PopulateGroupMemberPermissions(currentObject);
 
             // Only the starting object has no parent. Every other object is linked into the tree
@@ -478,7 +477,6 @@ namespace ADPermissionsReporter.Core
                             // Copied before trimming so the change stays local to this
                             // permission's principal.
                             Perm.Principal = Perm.Principal.Copy();
-                            Perm.GroupMemberPermissions.Clear();
 
                             if (_profile.GetDirectMembers == false && _profile.GetNestedMembers == false && _profile.GetPrimaryMembers == false)
                             {
@@ -622,11 +620,11 @@ namespace ADPermissionsReporter.Core
                                     // A match inside another match's subtree is read with that
                                     // subtree, so it is not added again under the root.
                                     var matches = results.Cast<SearchResult>().ToList();
-                                    var matchedNames = matches.Select(m => Convert.ToString(m.Properties["distinguishedName"][0])).ToList();
+                                    var matchedNames = new HashSet<string>(matches.Select(m => Convert.ToString(m.Properties["distinguishedName"][0])), StringComparer.OrdinalIgnoreCase);
                                     foreach (SearchResult result in matches)
                                     {
                                         var resultName = Convert.ToString(result.Properties["distinguishedName"][0]);
-                                        if (matchedNames.Any(n => resultName.EndsWith("," + n, StringComparison.OrdinalIgnoreCase))) continue;
+                                        if (Enumerable.Range(0, resultName.Length).Any(i => resultName[i] == ',' && matchedNames.Contains(resultName[(i + 1)..]))) continue;
                                         using (var resultDE = result.GetDirectoryEntry())
                                         {
                                             // Each match's entry is disposed once its subtree has

@@ -88,8 +88,6 @@ namespace ADPermissionsReporter.Core
                         _log.LogError(ex, $@"Error processing access control entry for {rule.IdentityReference.Value} on object {adObject.DistinguishedName}");
                     }
                 }
-
-                PopulateGroupMemberPermissions(adObject);
             }
             catch (Exception ex)
             {

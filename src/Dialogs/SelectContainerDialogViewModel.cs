@@ -253,7 +253,7 @@ namespace ADPermissionsReporter.Dialogs
             dn += ",";
             for (var count = 0; count < dn.Length; count++)
             {
-                if (dn[count] == ',' && (count - dn[..count].TrimEnd('\\').Length) % 2 == 0)
+                if (dn[count] == ',' && !Paths.IsEscaped(dn, count))
                 {
                     ret.Add(dn.Substring(current, count - current));
                     current = count + 1;

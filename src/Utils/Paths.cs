@@ -7,6 +7,15 @@ namespace ADPermissionsReporter.Utils
     public class Paths
     {
         /// <summary>
+        /// A character is escaped when an odd number of backslashes comes right before it, so in
+        /// "a\\,b" the comma is a separator and in "a\,b" it is not.
+        /// </summary>
+        public static bool IsEscaped(string Text, int Index)
+        {
+            return (Index - Text[..Index].TrimEnd('\\').Length) % 2 == 1;
+        }
+
+        /// <summary>
         /// Reverses ReplaceDnSpecialChars; "\\" must go first, or "\\," would turn into "\"
         /// followed by an unescaped comma.
         /// </summary>
@@ -82,7 +91,7 @@ namespace ADPermissionsReporter.Utils
                 var IndexOfFirstNonEscapedComma = 0;
                 for (int i = 1, loopTo = WorkingName.Length - 1; i <= loopTo; i++)
                 {
-                    if (WorkingName[i] == ',' && (i - WorkingName[..i].TrimEnd('\\').Length) % 2 == 0)
+                    if (WorkingName[i] == ',' && !IsEscaped(WorkingName, i))
                     {
                         IndexOfFirstNonEscapedComma = i;
                         break;
@@ -105,7 +114,7 @@ namespace ADPermissionsReporter.Utils
                 var IndexOfFirstNonEscapedComma = 0;
                 for (int i = 1, loopTo = WorkingName.Length - 1; i <= loopTo; i++)
                 {
-                    if (WorkingName[i] == ',' && (i - WorkingName[..i].TrimEnd('\\').Length) % 2 == 0)
+                    if (WorkingName[i] == ',' && !IsEscaped(WorkingName, i))
                     {
                         IndexOfFirstNonEscapedComma = i;
                         break;
@@ -134,7 +143,7 @@ namespace ADPermissionsReporter.Utils
             }
             // A comma after an odd number of backslashes is escaped and part of a value, so the
             // search moves on to the next comma.
-            while ((IndexOfFirstNonEscapedComma - DistinguishedName[..IndexOfFirstNonEscapedComma].TrimEnd('\\').Length) % 2 == 1)
+            while (IsEscaped(DistinguishedName, IndexOfFirstNonEscapedComma))
             {
                 IndexOfFirstNonEscapedComma = DistinguishedName.IndexOf(",", IndexOfFirstNonEscapedComma + 1);
                 if (IndexOfFirstNonEscapedComma == -1)
@@ -155,7 +164,7 @@ namespace ADPermissionsReporter.Utils
             var IndexOfFirstNonEscapedComma = 0;
             for (int i = 1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
             {
-                if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
+                if (FullDistinguishedName[i] == ',' && !IsEscaped(FullDistinguishedName, i))
                 {
                     IndexOfFirstNonEscapedComma = i;
                     break;
@@ -182,7 +191,7 @@ namespace ADPermissionsReporter.Utils
             var IndexOfFirstCommaAfterNames = 0;
             for (int i = 1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
             {
-                if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
+                if (FullDistinguishedName[i] == ',' && !IsEscaped(FullDistinguishedName, i))
                 {
                     IndexOfFirstNonEscapedComma = i;
                     break;
@@ -201,7 +210,7 @@ namespace ADPermissionsReporter.Utils
                 // 3" skips the next prefix the same way.
                 for (int i = loopTo1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
                 {
-                    if (FullDistinguishedName[i] == ',' && (i - FullDistinguishedName[..i].TrimEnd('\\').Length) % 2 == 0)
+                    if (FullDistinguishedName[i] == ',' && !IsEscaped(FullDistinguishedName, i))
                     {
                         // The case-sensitive match on ",DC=" marks where the domain parts begin,
                         // as long as no ",CN=" follows.

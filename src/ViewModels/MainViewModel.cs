@@ -709,9 +709,9 @@ namespace ADPermissionsReporter.ViewModels
 
             ViewModelBaseWithId VMForRemove = ViewModelList.FirstOrDefault(x => x.ViewModelId == id);
             // A profile tab closed without saving leaves the stored profile as it was.
-            if (VMForRemove is ProfileViewModel profileVM && ViewModelList.FirstOrDefault(x => x.ViewModelId == HomeViewModelId) is HomeViewModel homeVM)
+            if (VMForRemove is ProfileViewModel profileVM && profileVM.DiscardChanges()
+                && ViewModelList.FirstOrDefault(x => x.ViewModelId == HomeViewModelId) is HomeViewModel homeVM)
             {
-                profileVM.DiscardChanges();
                 homeVM.RefreshProfileList(homeVM.SelectedProfile?.Id ?? 0);
             }
             ViewModelList.Remove(VMForRemove);

@@ -455,13 +455,18 @@ public partial class ProfileViewModel : ViewModelBaseWithId
 
     /// <summary>
     /// Undoes unsaved edits to a stored profile and its entry points, so that a later save of the
-    /// shared database context does not store them.
+    /// shared database context does not store them. Returns whether there was anything to undo.
     /// </summary>
-    public void DiscardChanges()
+    public bool DiscardChanges()
     {
         if (SelectedProfile is not { Id: > 0 } profile)
-            return;
-        foreach (var entry in _db.ChangeTracker.Entries<AuditEntryPoint>().Where(e => e.Entity.ProfileId == profile.Id).ToList())
+            return false;
+        var changedEntryPoints = _db.ChangeTracker.Entries<AuditEntryPoint>()
+            .Where(e => e.Entity.ProfileId == profile.Id && e.State != EntityState.Unchanged).ToList();
+        var profileEntry = _db.Entry(profile);
+        if (changedEntryPoints.Count == 0 && profileEntry.State == EntityState.Unchanged)
+            return false;
+        foreach (var entry in changedEntryPoints)
         {
             if (entry.State == EntityState.Added)
             {
@@ -475,7 +480,8 @@ public partial class ProfileViewModel : ViewModelBaseWithId
                     profile.EntryPoints.Add(entry.Entity);
             }
         }
-        _db.Entry(profile).Reload();
+        profileEntry.Reload();
+        return true;
     }
     public async Task LoadDomainsAsync()
     {
