@@ -538,9 +538,9 @@ namespace ADPermissionsReporter.ViewModels
         {
             OpenHome();
             CloseTab(e.ActionViewModelId);
-            if (e.NewProfielId > 0 && ViewModelList.FirstOrDefault(x => x.ViewModelId == HomeViewModelId) is HomeViewModel homeVM)
+            if (e.NewProfileId > 0 && ViewModelList.FirstOrDefault(x => x.ViewModelId == HomeViewModelId) is HomeViewModel homeVM)
             {
-                homeVM.RefreshProfileList(e.NewProfielId);
+                homeVM.RefreshProfileList(e.NewProfileId);
             }
         }
 

@@ -228,7 +228,7 @@ public partial class ProfileViewModel : ViewModelBaseWithId
             OnProfileSaved?.Invoke(null, new RemoveTabEventArgs
             {
                 ActionViewModelId = ViewModelId,
-                NewProfielId = SelectedProfile!.Id // must now be set
+                NewProfileId = SelectedProfile!.Id // must now be set
             });
         }
         catch (Exception ex)
@@ -449,7 +449,7 @@ public partial class ProfileViewModel : ViewModelBaseWithId
         OnProfileSaved?.Invoke(null, new RemoveTabEventArgs()
         {
             ActionViewModelId = ViewModelId,
-            NewProfielId = SelectedProfile?.Id ?? 0
+            NewProfileId = SelectedProfile?.Id ?? 0
         });
     }
 

@@ -4,9 +4,6 @@ namespace ADPermissionsReporter.ViewModels
     {
         public int ActionViewModelId { get; set; }
 
-        /// <summary>
-        /// Spelling is part of the property name; renaming breaks every caller.
-        /// </summary>
-        public int NewProfielId { get; set; }
+        public int NewProfileId { get; set; }
     }
 }

@@ -20,7 +20,7 @@ public class ProfileTests
         editor.Username = @"CORP\auditor";
         editor.SetPassword("secret");
         int savedId = 0;
-        editor.OnProfileSaved += (_, e) => savedId = e.NewProfielId;
+        editor.OnProfileSaved += (_, e) => savedId = e.NewProfileId;
 
         editor.SaveProfileCommand.Execute(null);
 
