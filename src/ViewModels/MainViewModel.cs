@@ -106,7 +106,7 @@ namespace ADPermissionsReporter.ViewModels
         private int SettingsViewModelId;
         private int HistoryViewModelId;
         private int profileViewModelId = 100;
-        private int reportViewModel = 400;
+        private int reportViewModelId = 400;
         private int LastUsedViewModelId = -1;
 
         private bool HaveLiceseKeys()
@@ -140,11 +140,11 @@ namespace ADPermissionsReporter.ViewModels
         public event EventHandler<RemoveTabEventArgs> OnRemoveTab;
 
 
-        public MainViewModel(ILogger<MainViewModel> logger, SQLiteDbContext dBContext, LicenseHelper license, IDialogFacade dialogFacade, UserSettingsHelper userSettings)
+        public MainViewModel(ILogger<MainViewModel> logger, SQLiteDbContext dbContext, LicenseHelper license, IDialogFacade dialogFacade, UserSettingsHelper userSettings)
         {
             CurrentVersion = VersionUtils.GetCurrentVersionNumber();
             _log = logger;
-            _db = dBContext;
+            _db = dbContext;
             _license = license;
             _dialog = dialogFacade;
             _settings = userSettings;
@@ -195,10 +195,9 @@ namespace ADPermissionsReporter.ViewModels
         {
             try
             {
-                string targetURL = trialSignUpURL;
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = targetURL,
+                    FileName = trialSignUpURL,
                     UseShellExecute = true
                 });
             }
@@ -247,10 +246,9 @@ namespace ADPermissionsReporter.ViewModels
         {
             if (!string.IsNullOrEmpty(SpecialDealURL))
             {
-                string targetURL = SpecialDealURL;
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = targetURL,
+                    FileName = SpecialDealURL,
                     UseShellExecute = true
                 });
             }
@@ -365,17 +363,16 @@ namespace ADPermissionsReporter.ViewModels
         {
             CanInstall = false;
             IsInstalling = true;
-            string installerExe = string.Empty;
-            installerExe = "ADPermissionsReporter_" + UpdateVersion + ".exe";
+            string installerExe = "ADPermissionsReporter_" + UpdateVersion + ".exe";
             string fileURL = "https://www.syverio.com/download/" + installerExe;
-            Uri managerDownloadUrl = new Uri(fileURL);
+            Uri installerDownloadUrl = new Uri(fileURL);
             string installerTempPath = Path.Combine(Path.GetTempPath(), installerExe);
 
             WebClient webClient = new WebClient();
 
             webClient.DownloadProgressChanged += OnDownloadProgressChanged;
             webClient.DownloadFileCompleted += OnDownloadComplete;
-            webClient.DownloadFileAsync(managerDownloadUrl, installerTempPath, installerTempPath);
+            webClient.DownloadFileAsync(installerDownloadUrl, installerTempPath, installerTempPath);
         }
 
         private void OnDownloadComplete(object sender, AsyncCompletedEventArgs e)
@@ -486,16 +483,16 @@ namespace ADPermissionsReporter.ViewModels
             await Task.Delay(50);
             try
             {
-                reportViewModel++;
+                reportViewModelId++;
                 ReportViewModel reportVM = App.ServiceProvider.GetRequiredService<ReportViewModel>();
-                reportVM.ViewModelId = reportViewModel;
+                reportVM.ViewModelId = reportViewModelId;
                 reportVM.ProVersionOnly += OnProVersionOnly;
                 LastUsedViewModelId = ActiveVM.ViewModelId;
                 ViewModelList.Add(reportVM);
 
                 // Load the report to get profile name for button text
                 var reportData = await Report.LoadAsync(reportId, "");
-                reportVM.MenuTextBlock = CreateNewTabButton(reportViewModel, $"{reportData.Profile?.Name ?? "Report"} [{reportData.ReportCreatedDT:yyyy-MM-dd HH:mm}]", ButtonTypes.GenerateReport);
+                reportVM.MenuTextBlock = CreateNewTabButton(reportViewModelId, $"{reportData.Profile?.Name ?? "Report"} [{reportData.ReportCreatedDT:yyyy-MM-dd HH:mm}]", ButtonTypes.GenerateReport);
 
                 // Load the existing report
                 await reportVM.LoadReportAsync(reportId);
@@ -752,15 +749,15 @@ namespace ADPermissionsReporter.ViewModels
             await Task.Delay(50);
             try
             {
-                reportViewModel++;
+                reportViewModelId++;
 
                 ReportViewModel liveReportVM = App.ServiceProvider.GetRequiredService<ReportViewModel>();
-                liveReportVM.ViewModelId = reportViewModel;
+                liveReportVM.ViewModelId = reportViewModelId;
                 liveReportVM.ProVersionOnly += OnProVersionOnly;
                 liveReportVM.SelectedReport = null;
                 LastUsedViewModelId = ActiveVM.ViewModelId;
                 ViewModelList.Add(liveReportVM);
-                liveReportVM.MenuTextBlock = CreateNewTabButton(reportViewModel, profile.Name, ButtonTypes.GenerateReport);
+                liveReportVM.MenuTextBlock = CreateNewTabButton(reportViewModelId, profile.Name, ButtonTypes.GenerateReport);
 
                 liveReportVM.GenerateReport(profile);
             }

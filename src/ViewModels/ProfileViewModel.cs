@@ -42,7 +42,7 @@ public partial class ProfileViewModel : ViewModelBaseWithId
     [ObservableProperty]
     private string username;
 
-    // New properties for password handling
+    // Password handling
     [ObservableProperty]
     private bool hasExistingPassword;
 

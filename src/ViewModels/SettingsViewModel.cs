@@ -111,11 +111,11 @@ namespace ADPermissionsReporter.ViewModels
             }
         }
 
-        public SettingsViewModel(ILogger<SettingsViewModel> logger, SQLiteDbContext dBContext, IDialogFacade dialogFacade, UserSettingsHelper userSettings, LicenseHelper licenseHelper)
+        public SettingsViewModel(ILogger<SettingsViewModel> logger, SQLiteDbContext dbContext, IDialogFacade dialogFacade, UserSettingsHelper userSettings, LicenseHelper licenseHelper)
         {
             // Injected services
             _log = logger;
-            _db = dBContext;
+            _db = dbContext;
             _dialog = dialogFacade;
             _userSettings = userSettings;
             _license = licenseHelper;
@@ -134,8 +134,7 @@ namespace ADPermissionsReporter.ViewModels
             // data is shown, but it is not saved to settings until the user browses for a folder.
             if (debugPath is null)
             {
-                var defaultDebugPath = Path.Combine(VersionUtils.GetLocalAppDataFolder(), "logs");
-                DebugPath = defaultDebugPath;
+                DebugPath = Path.Combine(VersionUtils.GetLocalAppDataFolder(), "logs");
             }
             else
             {
