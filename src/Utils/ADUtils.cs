@@ -90,7 +90,7 @@ namespace ADPermissionsReporter.Utils
 			}
 
 			// Sorted with the default string comparer.
-			return domainList.Select(x => x).OrderBy(x => x).ToList();
+			return domainList.OrderBy(x => x).ToList();
 		}
 
 		private static async Task<bool> IsDomainAccessibleAsync(string domainName, NetworkCredential? credentials)

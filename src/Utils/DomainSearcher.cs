@@ -72,7 +72,7 @@ namespace ADPermissionsReporter.Utils
             // Takes only the text between the first and second '@'. A value like "a@" passes the
             // format check but leaves this empty.
             String DnsDomainName = UserPrincipalName.Split('@')[1];
-            String NetbiosDomainName = NativeNetwork.GetNetbiosDomainNameFromDnsDomainname(DnsDomainName);
+            String NetbiosDomainName = NativeNetwork.GetNetbiosDomainNameFromDnsDomainName(DnsDomainName);
 
             using (DirectoryEntry DomainEntry = new DirectoryEntry("LDAP://" + DnsDomainName))
             {
@@ -394,7 +394,6 @@ namespace ADPermissionsReporter.Utils
             //Now if there is a global catalog server add the group memberships it holds
             try
             {
-                String GlobalCatalogPath = String.Empty;
                 if (!AdObject.Properties.Contains("distinguishedName"))
                 {
                     throw new ApplicationException("No distinguished name could be found on object " + AdObject.Path);
@@ -415,12 +414,12 @@ namespace ADPermissionsReporter.Utils
 
                     foreach (Object Group in EntityToSearch.Properties["memberOf"])
                     {
-                        String Cnum = Convert.ToString(Group);
+                        String GroupDN = Convert.ToString(Group);
                         // List.Contains makes this O(n) per group, and the comparison is
                         // case-sensitive on the DN string.
-                        if (!Groups.Contains(Cnum))
+                        if (!Groups.Contains(GroupDN))
                         {
-                            Groups.Add(Cnum);
+                            Groups.Add(GroupDN);
                         }
                     }
                 }
@@ -444,7 +443,6 @@ namespace ADPermissionsReporter.Utils
             //Now if there is a global catalog server add the group memberships it holds
             try
             {
-                String GlobalCatalogPath = string.Empty;
                 if (!AdObject.Properties.Contains("distinguishedName"))
                 {
                     throw new ApplicationException("No distinguished name could be found on object " + AdObject.Path);
@@ -464,10 +462,10 @@ namespace ADPermissionsReporter.Utils
 
                     foreach (Object Group in EntityToSearch.Properties["memberOf"])
                     {
-                        String Cnum = Convert.ToString(Group);
-                        if (!Groups.Contains(Cnum))
+                        String GroupDN = Convert.ToString(Group);
+                        if (!Groups.Contains(GroupDN))
                         {
-                            Groups.Add(Cnum);
+                            Groups.Add(GroupDN);
                         }
                     }
                 }
@@ -486,8 +484,6 @@ namespace ADPermissionsReporter.Utils
         /// </summary>
         public static String GetManagerDistinguishedName(System.DirectoryServices.SearchResult AdSearchResult)
         {
-            String ManagerDN = String.Empty;
-
             if (AdSearchResult.Properties.Contains("manager"))
             {
                 return Convert.ToString(AdSearchResult.Properties["manager"][0]);
@@ -546,7 +542,7 @@ namespace ADPermissionsReporter.Utils
             using (DirectoryEntry Entry = AdObject.GetDirectoryEntry())
             {
                 Boolean AnonymousDenyDelete = false;
-                Boolean AnonymousDenyChangeDacl = false;
+                Boolean AnonymousDenyDeleteTree = false;
 
                 //Get the DACL on the directory entry
                 System.Security.AccessControl.AuthorizationRuleCollection Rules = Entry.ObjectSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
@@ -566,13 +562,12 @@ namespace ADPermissionsReporter.Utils
                         //Check for anonymous deny access on delete tree
                         if ((Rule.ActiveDirectoryRights & System.DirectoryServices.ActiveDirectoryRights.DeleteTree) > 0)
                         {
-                            // Despite the variable name, this flag tracks a deny on DeleteTree.
-                            AnonymousDenyChangeDacl = true;
+                            AnonymousDenyDeleteTree = true;
                         }
                     }
                 }
 
-                return AnonymousDenyChangeDacl && AnonymousDenyDelete;
+                return AnonymousDenyDeleteTree && AnonymousDenyDelete;
             }
         }
 
@@ -755,8 +750,7 @@ namespace ADPermissionsReporter.Utils
                     {
                         foreach (Object Member in Result.Properties[AttributeRange])
                         {
-                            String MemberDN = Convert.ToString(Member);
-                            Members.Add(MemberDN);
+                            Members.Add(Convert.ToString(Member));
                         }
 
                         //Keep record of the range
@@ -917,10 +911,9 @@ namespace ADPermissionsReporter.Utils
         }
 
         /// <summary>
-        /// Despite its name, this returns only the group's RID, which callers can use in a
-        /// primaryGroupID filter.
+        /// Returns the RID of the group with this DN, for use in a primaryGroupID filter.
         /// </summary>
-        public static String GetPrimaryGroupLdapQuery(String GroupDN, DirectoryEntry DomainToSearch)
+        public static String GetPrimaryGroupRid(String GroupDN, DirectoryEntry DomainToSearch)
         {
             //Get the rid of the group matching the provided dn
             using (DirectorySearcher Searcher = new DirectorySearcher(DomainToSearch))
@@ -947,8 +940,7 @@ namespace ADPermissionsReporter.Utils
                     }
 
                     String[] SidParts = new SecurityIdentifier((byte[])Results[0].Properties["objectSid"][0], 0).Value.Split('-');
-                    String Rid = SidParts[SidParts.Length - 1];
-                    return Rid;
+                    return SidParts[SidParts.Length - 1];
                 }
             }
         }

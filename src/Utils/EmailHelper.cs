@@ -13,7 +13,7 @@ namespace ADPermissionsReporter.Utils
             public Int32 Port { get; set; }
             public Boolean SSL { get; set; }
             public String Username { get; set; }
-            public String PasswordCrypted { get; set; }
+            public String Password { get; set; }
             public String FromEmail { get; set; }
         }
 
@@ -77,9 +77,7 @@ namespace ADPermissionsReporter.Utils
                     {
                         if (!string.IsNullOrEmpty(settings.Username))
                         {
-                            // PasswordCrypted is passed to the SMTP server exactly as stored, with
-                            // no transformation here.
-                            Client.Credentials = new NetworkCredential(settings.Username, settings.PasswordCrypted);
+                            Client.Credentials = new NetworkCredential(settings.Username, settings.Password);
                         }
 
                         Client.EnableSsl = settings.SSL;
@@ -91,8 +89,7 @@ namespace ADPermissionsReporter.Utils
                             attachment.Seek(0, System.IO.SeekOrigin.Begin);
                             // The attachment is disposed along with the message, and that may
                             // close the stream the caller passed in.
-                            var Attachment = new Attachment(attachment, attachmentName);
-                            Message.Attachments.Add(Attachment);
+                            Message.Attachments.Add(new Attachment(attachment, attachmentName));
                         }
 
                         Client.Send(Message);

@@ -20,11 +20,11 @@ namespace ADPermissionsReporter.Utils
         {
             return GetDomainControllerFromDomainName(NetbiosDomain, ComputerName, true).DomainName;
         }
-        public static string GetNetbiosDomainNameFromDnsDomainname(string DnsDomain)
+        public static string GetNetbiosDomainNameFromDnsDomainName(string DnsDomain)
         {
             return GetDomainControllerFromDomainName(DnsDomain, null, false).DomainName;
         }
-        public static string GetNetbiosDomainNameFromDnsDomainname(string DnsDomain, string ComputerName)
+        public static string GetNetbiosDomainNameFromDnsDomainName(string DnsDomain, string ComputerName)
         {
             return GetDomainControllerFromDomainName(DnsDomain, ComputerName, false).DomainName;
         }
@@ -116,12 +116,12 @@ namespace ADPermissionsReporter.Utils
             var Interfaces = GetIPv4Interfaces();
             for (int i = 0, loopTo = Interfaces.Count - 1; i <= loopTo; i++)
             {
-                var argInfo = Interfaces[i];
+                var Adapter = Interfaces[i];
 
-                var NativeStatus = ApiDefinitions.IpRenewAddress(ref argInfo);
+                var NativeStatus = ApiDefinitions.IpRenewAddress(ref Adapter);
                 // The native call takes the entry by ref, so the possibly updated copy is written
                 // back into the list.
-                Interfaces[i] = argInfo;
+                Interfaces[i] = Adapter;
                 if (NativeStatus != 0u && !ContinueOnError)
                 {
                     throw new Win32Exception(Convert.ToInt32(NativeStatus));
@@ -138,10 +138,10 @@ namespace ADPermissionsReporter.Utils
 
             for (int i = 0, loopTo = Interfaces.Count - 1; i <= loopTo; i++)
             {
-                var argInfo = Interfaces[i];
+                var Adapter = Interfaces[i];
 
-                var NativeStatus = ApiDefinitions.IpRenewAddress(ref argInfo);
-                Interfaces[i] = argInfo;
+                var NativeStatus = ApiDefinitions.IpRenewAddress(ref Adapter);
+                Interfaces[i] = Adapter;
                 if (NativeStatus != 0u)
                 {
                     throw new Win32Exception(Convert.ToInt32(NativeStatus));
@@ -153,10 +153,10 @@ namespace ADPermissionsReporter.Utils
             var Interfaces = GetIPv4Interfaces();
             for (int i = 0, loopTo = Interfaces.Count - 1; i <= loopTo; i++)
             {
-                var argInfo = Interfaces[i];
+                var Adapter = Interfaces[i];
 
-                var NativeStatus = ApiDefinitions.IpReleaseAddress(ref argInfo);
-                Interfaces[i] = argInfo;
+                var NativeStatus = ApiDefinitions.IpReleaseAddress(ref Adapter);
+                Interfaces[i] = Adapter;
                 if (NativeStatus != 0u && !ContinueOnError)
                 {
                     throw new Win32Exception(Convert.ToInt32(NativeStatus));
@@ -171,10 +171,10 @@ namespace ADPermissionsReporter.Utils
             var Interfaces = GetIPv4Interfaces();
             for (int i = 0, loopTo = Interfaces.Count - 1; i <= loopTo; i++)
             {
-                var argInfo = Interfaces[i];
+                var Adapter = Interfaces[i];
 
-                var NativeStatus = ApiDefinitions.IpReleaseAddress(ref argInfo);
-                Interfaces[i] = argInfo;
+                var NativeStatus = ApiDefinitions.IpReleaseAddress(ref Adapter);
+                Interfaces[i] = Adapter;
                 if (NativeStatus != 0u)
                 {
                     throw new Win32Exception(Convert.ToInt32(NativeStatus));
@@ -203,18 +203,18 @@ namespace ADPermissionsReporter.Utils
                                 throw new ApplicationException("GetInterfaceInfo API failed - the last error reported was: " + new Win32Exception().Message);
                             }
 
-                            int Count = 0;
+                            int Offset = 0;
                             // The buffer is laid out as a 4-byte count followed by that many
                             // fixed-size entries; with 2 adapters the entries sit at offsets 4 and
                             // 4 + size.
-                            int NumInterfaces = Marshal.ReadInt32(Buffer, Count); // First 4 bytes of the Buffer are the number of entries in this structure
+                            int NumInterfaces = Marshal.ReadInt32(Buffer, Offset); // First 4 bytes of the Buffer are the number of entries in this structure
 
-                            Count += 4; // NumAdapters is 4 bytes - note no need to worry about alignment for AdapterIndex(), since elements are WORD aligned
+                            Offset += 4; // NumAdapters is 4 bytes - note no need to worry about alignment for AdapterIndex(), since elements are WORD aligned
 
                             for (int i = 0, loopTo = NumInterfaces - 1; i <= loopTo; i++)
                             {
-                                Interfaces.Add((ApiDefinitions.IP_ADAPTER_INDEX_MAP)Marshal.PtrToStructure(new IntPtr(Buffer.ToInt64() + Count), typeof(ApiDefinitions.IP_ADAPTER_INDEX_MAP)));
-                                Count += Marshal.SizeOf(typeof(ApiDefinitions.IP_ADAPTER_INDEX_MAP));
+                                Interfaces.Add((ApiDefinitions.IP_ADAPTER_INDEX_MAP)Marshal.PtrToStructure(new IntPtr(Buffer.ToInt64() + Offset), typeof(ApiDefinitions.IP_ADAPTER_INDEX_MAP)));
+                                Offset += Marshal.SizeOf(typeof(ApiDefinitions.IP_ADAPTER_INDEX_MAP));
                             }
                         }
                         finally
@@ -246,12 +246,12 @@ namespace ADPermissionsReporter.Utils
         {
             // The first attempt creates the computer account on the machine named by MachineName
             // (null means the local computer).
-            var NativeStatus = ApiDefinitions.NetJoinDomain(MachineName, DomainName, null, DomainUsername, DomainPassword, unchecked((uint)(ApiDefinitions.JoinInitOptions.NETSETUP_ACCT_CREATE | ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED)));
+            var NativeStatus = ApiDefinitions.NetJoinDomain(MachineName, DomainName, null, DomainUsername, DomainPassword, (uint)(ApiDefinitions.JoinInitOptions.NETSETUP_ACCT_CREATE | ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED));
 
             // if account already exists try using unsecure join
             if (NativeStatus == ApiDefinitions.NET_API_STATUS.NERR_ACCT_EXISTS)
             {
-                NativeStatus = ApiDefinitions.NetJoinDomain(MachineName, DomainName, null, DomainUsername, DomainPassword, unchecked((uint)(ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED)));
+                NativeStatus = ApiDefinitions.NetJoinDomain(MachineName, DomainName, null, DomainUsername, DomainPassword, (uint)(ApiDefinitions.JoinInitOptions.NETSETUP_JOIN_DOMAIN | ApiDefinitions.JoinInitOptions.NETSETUP_DOMAIN_JOIN_IF_JOINED));
             }
 
             // raise pinvoke exception if we didn't succeed at this point

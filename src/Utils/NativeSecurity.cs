@@ -84,7 +84,7 @@ namespace ADPermissionsReporter.Utils
             // Throws IdentityNotMappedException if the name cannot be resolved, before any policy
             // handle is opened.
             var LogonSid = new SecurityIdentifier((new NTAccount(Username)).Translate(typeof(SecurityIdentifier)).Value);
-            var bSid = new byte[LogonSid.BinaryLength - 1 + 1];
+            var bSid = new byte[LogonSid.BinaryLength];
             LogonSid.GetBinaryForm(bSid, 0);
 
             ApiDefinitions.LSA_UNICODE_STRING Host;
@@ -160,7 +160,7 @@ namespace ADPermissionsReporter.Utils
                 throw new ArgumentException("No SID specified (Sid argument is Nothing)", nameof(Sid));
             }
 
-            var SidBuffer = new byte[Sid.BinaryLength - 1 + 1];
+            var SidBuffer = new byte[Sid.BinaryLength];
             Sid.GetBinaryForm(SidBuffer, 0);
 
             uint UserNamesBufSize = 0u; // Stored as Unicode when passed to API

@@ -205,10 +205,9 @@ namespace ADPermissionsReporter.Utils
             }
             else
             {
-                int loopTo1 = IndexOfFirstNonEscapedComma + 4;
                 // This starts after ",XX=" and assumes every attribute name is two letters; "i +=
                 // 3" skips the next prefix the same way.
-                for (int i = loopTo1, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
+                for (int i = IndexOfFirstNonEscapedComma + 4, loopTo = FullDistinguishedName.Length - 1; i <= loopTo; i++)
                 {
                     if (FullDistinguishedName[i] == ',' && !IsEscaped(FullDistinguishedName, i))
                     {

@@ -51,13 +51,13 @@ namespace ADPermissionsReporter.Utils
                 { "Create all child objects", 14 }
             };
 
-            bool sourceKnown = permissionLookup.TryGetValue(source, out int sourceGroupId);
-            bool otherKnown = permissionLookup.TryGetValue(other, out int otherGroupId);
+            bool sourceKnown = permissionLookup.TryGetValue(source, out int sourceIndex);
+            bool otherKnown = permissionLookup.TryGetValue(other, out int otherIndex);
 
             // If both permissions are known, then sort by index.
             if (sourceKnown && otherKnown)
             {
-                return sourceGroupId.CompareTo(otherGroupId);
+                return sourceIndex.CompareTo(otherIndex);
             }
             // Otherwise, compare the known permission by its index followed
             // by the unknown permission by the alphabetical sort order.

@@ -294,10 +294,10 @@ namespace ADPermissionsReporter.Utils
         }
         #endregion Members
 
-        public UserSettingsHelper(ILogger<UserSettingsHelper> log, SQLiteDbContext dBContext)
+        public UserSettingsHelper(ILogger<UserSettingsHelper> log, SQLiteDbContext dbContext)
         {
             _log = log;
-            _db = dBContext;
+            _db = dbContext;
         }
 
         /// <summary>
@@ -313,7 +313,7 @@ namespace ADPermissionsReporter.Utils
                 if (int.TryParse(SMTPServerPort, out var port)) emailSettings.Port = port;
                 emailSettings.SSL = SMTPServerUseSSL;
                 emailSettings.Username = SMTPUserName;
-                emailSettings.PasswordCrypted = SMTPUserPass;
+                emailSettings.Password = SMTPUserPass;
                 emailSettings.FromEmail = SMTPEmailFrom;
             }
             catch (Exception ex)
