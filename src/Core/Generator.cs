@@ -34,7 +34,7 @@ namespace ADPermissionsReporter.Core
         private string configurationNamingContext = string.Empty;
         private string schemaNamingContext = string.Empty;
         private string domainName = string.Empty;
-        private string _LdapBaseForSidSearch;
+        private string _ldapBaseForSidSearch;
         private bool _useMockData;
 
         // Maps LDAP schema class names to the ADObjectType enum used by the report models.
@@ -114,7 +114,7 @@ namespace ADPermissionsReporter.Core
             _cancellation = cancellation;
 
             // Reported before the mock check, so both paths show the same first status.
-            OnProgressChanged(new ProgressChangedArgs("Preparing", "Info"));
+            OnProgressChanged(new ProgressChangedArgs("Preparing", ProgressChangedArgs.TYPE_INFO));
 
             // If mock data is requested, skip initialization of AD and use local calculation
             if (_useMockData || UseMock)
@@ -141,14 +141,14 @@ namespace ADPermissionsReporter.Core
             GetInfoFromRootDSE();
 
             // SID searches are bound to the same domain controller and domain root as the scan.
-            _LdapBaseForSidSearch = "LDAP://" + dcName + "/" + domainDN;
+            _ldapBaseForSidSearch = "LDAP://" + dcName + "/" + domainDN;
             _log.LogInformation("Initialization done, dcName: " + dcName + "; domainDN: " + domainDN + "; configurationNamingContext: " + configurationNamingContext + "; schemaNamingContext: " + schemaNamingContext);
 
             _securityService.SelectedReport = SelectedReport;
-            _securityService.dcName = dcName;
-            _securityService._LdapBaseForSidSearch = _LdapBaseForSidSearch;
-            _securityService.domainName = domainName;
-            _securityService._profile = _profile;
+            _securityService.DcName = dcName;
+            _securityService.LdapBaseForSidSearch = _ldapBaseForSidSearch;
+            _securityService.DomainName = domainName;
+            _securityService.Profile = _profile;
             // Settings are copied into the security service only after rootDSE has been read, so
             // it never sees half-initialized values.
             _securityService.CachePrincipalDetails = true;
@@ -252,7 +252,7 @@ namespace ADPermissionsReporter.Core
             if (CancelReport) return null;
 
             _log.LogDebug("** Inspecting object: " + currentDE.Path + " **");
-            OnProgressChanged(new ProgressChangedArgs("Data processing for '" + currentDE.Path + "'", "Task"));
+            OnProgressChanged(new ProgressChangedArgs("Data processing for '" + currentDE.Path + "'", ProgressChangedArgs.TYPE_TASK));
 
             // Entries without a schema class cannot be mapped to a type and are skipped along with
             // their subtree.
@@ -312,15 +312,11 @@ namespace ADPermissionsReporter.Core
             // flag is inverted to mean "inherits".
             currentObject.InheritsPermissions = !objSecurity.AreAccessRulesProtected;
 
-            bool PermissionFiltered = false;
             _log.LogDebug("Checking filter");
 
             if (CancelReport) return null;
 
-            if (PermissionFiltered == false)
-            {
-                _securityService.GetPermissions(currentObject, objSecurity, SchemaRoot, ExtRightsRoot);
-            }
+            _securityService.GetPermissions(currentObject, objSecurity, SchemaRoot, ExtRightsRoot);
 
             _securityService.PopulateOwner(currentObject, objSecurity);
 
@@ -459,14 +455,9 @@ namespace ADPermissionsReporter.Core
                     _log.LogDebug("Checking to see if inheritance is enabled on this object");
                     CurrentObject.InheritsPermissions = objSecurity.AreAccessRulesProtected == false;
 
-                    bool PermissionFiltered = false;
-
                     _log.LogDebug("Checking filter");
 
-                    if (PermissionFiltered == false)
-                    {
-                        _securityService.GetPermissions(CurrentObject, objSecurity, SchemaRoot, ExtRightsRoot);
-                    }
+                    _securityService.GetPermissions(CurrentObject, objSecurity, SchemaRoot, ExtRightsRoot);
 
                     _securityService.PopulateOwner(CurrentObject, objSecurity);
 

@@ -26,12 +26,12 @@ namespace ADPermissionsReporter.Core
         private readonly ILogger<SecurityProcessingService> _log;
 
         public Report SelectedReport { get; set; }
-        public string dcName { get; set; }
-        public string _LdapBaseForSidSearch { get; set; }
-        public string domainName { get; set; }
-        public Profile _profile { get; set; }
+        public string DcName { get; set; }
+        public string LdapBaseForSidSearch { get; set; }
+        public string DomainName { get; set; }
+        public Profile Profile { get; set; }
         public bool CachePrincipalDetails { get; set; }
-        public bool _FilterContainsGroupMembershipQuery { get; set; }
+        public bool FilterContainsGroupMembershipQuery { get; set; }
 
 
         private readonly Dictionary<string, ADObjectType> _objectClassTypeMap = new(StringComparer.OrdinalIgnoreCase)
@@ -57,8 +57,6 @@ namespace ADPermissionsReporter.Core
 
         public bool GetPermissions(ADObject adObject, ActiveDirectorySecurity deSecurity, DirectoryEntry schemaRoot, DirectoryEntry extRightsRoot)
         {
-            bool result = false;
-
             try
             {
                 _log.LogDebug($@"Getting access control rules for {adObject.DistinguishedName}");
@@ -72,7 +70,7 @@ namespace ADPermissionsReporter.Core
                         try
                         {
                             _log.LogDebug($@"Start LookupSidDetails");
-                            LookupSidDetails(ace, adObject.DistinguishedName, _profile.GetDirectMembers, new List<string>());
+                            LookupSidDetails(ace, adObject.DistinguishedName, Profile.GetDirectMembers, new List<string>());
                         }
                         catch (Exception ex)
                         {
@@ -94,7 +92,7 @@ namespace ADPermissionsReporter.Core
                 _log.LogError(ex, $@"Error getting permissions ACL");
             }
 
-            return result;
+            return false;
         }
 
         public void PopulateGroupMemberPermissions(ADObject adObject)
@@ -395,13 +393,13 @@ namespace ADPermissionsReporter.Core
 
             try
             {
-                securityPrincipal = NativeSecurity.TranslateSidToPrincipal(new SecurityIdentifier(CurrentPermissionEntry.Principal.SidString), dcName);
+                securityPrincipal = NativeSecurity.TranslateSidToPrincipal(new SecurityIdentifier(CurrentPermissionEntry.Principal.SidString), DcName);
                 CurrentPermissionEntry.Principal.NameCannotBeResolved = false;
             }
             catch (Win32Exception ex)
             {
                 SidTranslationStatus = ex.NativeErrorCode;
-                _log.LogError(ex, "Error encountered whilst translating SID on LDAP server " + dcName + " : " + ex.Message + " (error code " + Convert.ToString(ex.NativeErrorCode) + "). SID being translated: " + CurrentPermissionEntry.Principal.SidString + " . Encountered in ACL for object: " + LdapPath + " - this error will not be shown again for this SID");
+                _log.LogError(ex, "Error encountered whilst translating SID on LDAP server " + DcName + " : " + ex.Message + " (error code " + Convert.ToString(ex.NativeErrorCode) + "). SID being translated: " + CurrentPermissionEntry.Principal.SidString + " . Encountered in ACL for object: " + LdapPath + " - this error will not be shown again for this SID");
             }
             catch (Exception ex)
             {
@@ -454,7 +452,7 @@ namespace ADPermissionsReporter.Core
 
             if (CachePrincipalDetails)
             {
-                if ((_profile.GetDirectMembers || _FilterContainsGroupMembershipQuery) && !GetGroupMembers)
+                if ((Profile.GetDirectMembers || FilterContainsGroupMembershipQuery) && !GetGroupMembers)
                 {
                     return;
                 }
@@ -575,20 +573,20 @@ namespace ADPermissionsReporter.Core
             {
                 try
                 {
-                    if (!_profile.GetDisplayNames
+                    if (!Profile.GetDisplayNames
                         && !GetGroupMembers)
                     {
                         _log.LogDebug("##GetPrincipalDetails DONE for " + PrincipalBasicInfo.DisplayName);
                         return principalDetails;
                     }
 
-                    string LdapDomainInfo = String.Empty;
-                    string isolatedDomainName = String.Empty;
+                    string LdapDomainPath = String.Empty;
+                    string searchedDomainName = String.Empty;
                     if (isBuiltInLocalGroup)
                     {
                         _log.LogDebug($@"{PrincipalBasicInfo.DisplayName} - Account is isBuiltInLocalGroup because SID starts with S-1-5-32");
-                        LdapDomainInfo = _LdapBaseForSidSearch;
-                        isolatedDomainName = domainName;
+                        LdapDomainPath = LdapBaseForSidSearch;
+                        searchedDomainName = DomainName;
                     }
                     else if (!string.IsNullOrEmpty(PrincipalBasicInfo.Domain))
                     {
@@ -603,7 +601,7 @@ namespace ADPermissionsReporter.Core
                         }
                         else
                         {
-                            domainInfo = NativeNetwork.GetDomainControllerFromNetbiosDomainName(PrincipalBasicInfo.Domain, dcName);
+                            domainInfo = NativeNetwork.GetDomainControllerFromNetbiosDomainName(PrincipalBasicInfo.Domain, DcName);
                             // Default to no flags
                             domainInfo.Flags = 0;
                             if (!SelectedReport._cache._DomainDetailsCache.ContainsKey(PrincipalBasicInfo.Domain))
@@ -618,7 +616,7 @@ namespace ADPermissionsReporter.Core
                         _log.LogDebug($@"DNS domain details for domain " + principalDetails.NetBiosDomain + " : DNS Domain Name = " + domainInfo.DomainName + " , DC Name = " + domainInfo.DomainControllerName + " , DC IP = " + domainInfo.DomainControllerAddress);
                         principalDetails.DnsDomain = domainInfo.DomainName;
 
-                        isolatedDomainName = domainInfo.DomainName;
+                        searchedDomainName = domainInfo.DomainName;
                         string ldapServerName = domainInfo.DomainName;
 
                         if (domainInfo.Flags == 0)
@@ -630,9 +628,9 @@ namespace ADPermissionsReporter.Core
                             try
                             {
                                 NetworkCredential credentials = null;
-                                if (_profile.UseCredentials)
-                                    credentials = _profile.GetCredentials();
-                                if (_profile.UseCredentials)
+                                if (Profile.UseCredentials)
+                                    credentials = Profile.GetCredentials();
+                                if (Profile.UseCredentials)
                                     domain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainInfo.DomainName, credentials.UserName, credentials.Password));
                                 else
                                     domain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainInfo.DomainName));
@@ -658,16 +656,16 @@ namespace ADPermissionsReporter.Core
 
 
                         // Get details from AD using LDAP
-                        LdapDomainInfo = "LDAP://" + ldapServerName + "/DC=" + domainInfo.DomainName.TrimEnd('.').Replace(".", ",DC=");
+                        LdapDomainPath = "LDAP://" + ldapServerName + "/DC=" + domainInfo.DomainName.TrimEnd('.').Replace(".", ",DC=");
                     }
 
-                    _log.LogDebug($@"Attempting LDAP bind to " + LdapDomainInfo);
+                    _log.LogDebug($@"Attempting LDAP bind to " + LdapDomainPath);
 
-                    using DirectoryEntry deRoot = new DirectoryEntry(LdapDomainInfo);
+                    using DirectoryEntry deRoot = new DirectoryEntry(LdapDomainPath);
                     deRoot.AuthenticationType = AuthenticationTypes.Secure;
-                    if (_profile.UseCredentials)
+                    if (Profile.UseCredentials)
                     {
-                        var EnteredCredentials = _profile.GetCredentials();
+                        var EnteredCredentials = Profile.GetCredentials();
                         if (EnteredCredentials != null)
                         {
                             deRoot.Username = EnteredCredentials.UserName;
@@ -682,13 +680,13 @@ namespace ADPermissionsReporter.Core
                         deSearch.PropertiesToLoad.Add("objectSid");
                         deSearch.PropertiesToLoad.Add("objectClass");
 
-                        if (_profile.GetDisplayNames)
+                        if (Profile.GetDisplayNames)
                         {
                             deSearch.PropertiesToLoad.Add("displayName");
                             deSearch.PropertiesToLoad.Add("name");
                         }
 
-                        if (_profile.GetAccountIsDisabled)
+                        if (Profile.GetAccountIsDisabled)
                         {
                             deSearch.PropertiesToLoad.Add("userAccountControl");
                         }
@@ -700,27 +698,27 @@ namespace ADPermissionsReporter.Core
 
                         byte[] sidArray = new byte[PrincipalBasicInfo.Sid.BinaryLength];
                         PrincipalBasicInfo.Sid.GetBinaryForm(sidArray, 0);
-                        StringBuilder sidString = new StringBuilder();
+                        StringBuilder escapedSid = new StringBuilder();
                         foreach (byte b in sidArray)
                         {
-                            sidString.Append(@"\" + b.ToString("X2"));
+                            escapedSid.Append(@"\" + b.ToString("X2"));
                         }
 
-                        deSearch.Filter = "(|(objectSid=" + sidString + ")(sidHistory=" + sidString + "))";
+                        deSearch.Filter = "(|(objectSid=" + escapedSid + ")(sidHistory=" + escapedSid + "))";
 
-                        _log.LogDebug(PrincipalBasicInfo.DisplayName + " - Searching domain " + isolatedDomainName + " with LDAP filter: " + deSearch.Filter);
-                        using (var UserAccount = deSearch.FindAll())
+                        _log.LogDebug(PrincipalBasicInfo.DisplayName + " - Searching domain " + searchedDomainName + " with LDAP filter: " + deSearch.Filter);
+                        using (var SearchResults = deSearch.FindAll())
                         {
-                            if (UserAccount == null || UserAccount.Count == 0)
+                            if (SearchResults == null || SearchResults.Count == 0)
                             {
-                                throw new ApplicationException("No object with a SID of " + PrincipalBasicInfo.Sid.Value + " could be found in the domain " + isolatedDomainName);
+                                throw new ApplicationException("No object with a SID of " + PrincipalBasicInfo.Sid.Value + " could be found in the domain " + searchedDomainName);
                             }
 
                             SearchResult ChosenPrincipal = null;
-                            if (UserAccount.Count > 1)
+                            if (SearchResults.Count > 1)
                             {
                                 _log.LogDebug(PrincipalBasicInfo.DisplayName + " - Found more than one object with this SID, checking for foreign security principals...");
-                                foreach (SearchResult result in UserAccount)
+                                foreach (SearchResult result in SearchResults)
                                 {
                                     Boolean IsForeignSecurityPrincipal = false;
                                     if (result.Properties.Contains("objectClass"))
@@ -753,11 +751,11 @@ namespace ADPermissionsReporter.Core
                             }
                             else
                             {
-                                ChosenPrincipal = UserAccount[0];
+                                ChosenPrincipal = SearchResults[0];
                             }
 
                             // Populate objectClass
-                            if (principalDetails.Type == 0)
+                            if (principalDetails.Type == ADObjectType.Unknown)
                             {
                                 using (var entry = ChosenPrincipal.GetDirectoryEntry())
                                 {
@@ -771,12 +769,12 @@ namespace ADPermissionsReporter.Core
                                 principalDetails.PrincipalName = Convert.ToString(ChosenPrincipal.Properties["sAMAccountName"][0]);
                             }
 
-                            if (principalDetails.Type == ADObjectType.User && ChosenPrincipal.Properties.Contains("sAMAccountType") && Convert.ToInt32(ChosenPrincipal.Properties["sAMAccountType"][0]) == 805306369)
+                            if (principalDetails.Type == ADObjectType.User && ChosenPrincipal.Properties.Contains("sAMAccountType") && Convert.ToInt32(ChosenPrincipal.Properties["sAMAccountType"][0]) == DomainSearcher.COMPUTER_SAM_TYPE)
                             {
                                 principalDetails.Type = ADObjectType.Computer;
                             }
 
-                            if (_profile.GetDisplayNames)
+                            if (Profile.GetDisplayNames)
                             {
                                 if (ChosenPrincipal.Properties.Contains("displayName") && !String.IsNullOrWhiteSpace(Convert.ToString(ChosenPrincipal.Properties["displayName"][0])))
                                 {
@@ -788,7 +786,7 @@ namespace ADPermissionsReporter.Core
                                 }
                             }
 
-                            if (_profile.GetAccountIsDisabled)
+                            if (Profile.GetAccountIsDisabled)
                             {
                                 if (principalDetails.Type == ADObjectType.User || principalDetails.Type == ADObjectType.Computer)
                                 {
@@ -845,7 +843,7 @@ namespace ADPermissionsReporter.Core
                                                                 SidString = sid
                                                             }
                                                         };
-                                                        LookupSidDetails(basicMemberPerm, CurrentLdapPath, _profile.GetNestedMembers, NestedGroupSids);
+                                                        LookupSidDetails(basicMemberPerm, CurrentLdapPath, Profile.GetNestedMembers, NestedGroupSids);
                                                         _log.LogDebug($@"{ PrincipalBasicInfo.DisplayName} - Finished SID lookup for member {sid}");
                                                         var memberObj = new GroupMember
                                                         {
@@ -869,7 +867,7 @@ namespace ADPermissionsReporter.Core
                                                                 SidString = sid
                                                             }
                                                         };
-                                                        LookupSidDetails(basicMemberPerm, CurrentLdapPath, _profile.GetNestedMembers, NestedGroupSids);
+                                                        LookupSidDetails(basicMemberPerm, CurrentLdapPath, Profile.GetNestedMembers, NestedGroupSids);
                                                         var memberObj = new GroupMember
                                                         {
                                                             MembershipType = GroupMember.GroupMembershipType.Primary,
@@ -885,7 +883,7 @@ namespace ADPermissionsReporter.Core
                                             finally
                                             {
                                                 // If we are fetching nested members, flatten the list now.
-                                                if (_profile.GetNestedMembers &&
+                                                if (Profile.GetNestedMembers &&
                                                     principalDetails.GroupMembers != null)
                                                 {
                                                     var membersFlat = new List<GroupMember>();
