@@ -26,7 +26,7 @@ namespace ADPermissionsReporter.Core
             // domain is the mock domain, an empty one a principal without a domain (Everyone).
             ADPrincipal Principal(string sid, string name, ADObjectType type, string? domain = null)
             {
-                return report._cache._principalCache.GetOrAdd(sid, _ => new ADPrincipal
+                return report.Cache.PrincipalCache.GetOrAdd(sid, _ => new ADPrincipal
                 {
                     SidString = sid,
                     PrincipalName = domain == "" ? name : (domain ?? netBios) + "\\" + name,
@@ -63,7 +63,7 @@ namespace ADPermissionsReporter.Core
             {
                 if (group.GroupMembers.Any(m => m.Principal == member)) return;
                 group.GroupMembers.Add(new GroupMember { MembershipType = type, ParentGroupName = (via ?? group).DomainAndUsername, Principal = member });
-                report._cache._GroupMembersCache.TryAdd(group.SidString, group.GroupMembers);
+                report.Cache.GroupMembersCache.TryAdd(group.SidString, group.GroupMembers);
             }
             Member(domainAdmins, administrator, GroupMembershipType.Direct);
             Member(enterpriseAdmins, administrator, GroupMembershipType.Direct);

@@ -224,7 +224,7 @@ namespace ADPermissionsReporter.Core
 
         public ADSchemaEntry GetClassFromSchemaGuid(string guid, DirectoryEntry schemaRoot, string currentLdapPath)
         {
-            if (SelectedReport._cache._classCache.TryGetValue(guid, out var cachedClassDetails))
+            if (SelectedReport.Cache.ClassCache.TryGetValue(guid, out var cachedClassDetails))
             {
                 return cachedClassDetails;
             }
@@ -259,7 +259,7 @@ namespace ADPermissionsReporter.Core
                 _log.LogError(ex, $@"Error looking up class name for GUID {guid}");
             }
 
-            SelectedReport._cache._classCache.TryAdd(guid, entry);
+            SelectedReport.Cache.ClassCache.TryAdd(guid, entry);
 
             return entry;
         }
@@ -268,7 +268,7 @@ namespace ADPermissionsReporter.Core
 
         public ADSchemaEntry GetExtendedRightFromGuid(string guid, DirectoryEntry extRightsRoot, string currentLdapPath)
         {
-            if (SelectedReport._cache._extendedRightsCache.TryGetValue(guid, out var cachedExtendedRight))
+            if (SelectedReport.Cache.ExtendedRightsCache.TryGetValue(guid, out var cachedExtendedRight))
             {
                 return cachedExtendedRight;
             }
@@ -310,19 +310,19 @@ namespace ADPermissionsReporter.Core
                 _log.LogError(ex, $@"Error looking up extended right name for GUID {guid}");
             }
 
-            SelectedReport._cache._extendedRightsCache.TryAdd(guid, entry);
+            SelectedReport.Cache.ExtendedRightsCache.TryAdd(guid, entry);
 
             return entry;
         }
 
         public ADSchemaEntry GetAttributeFromGuid(string guid, DirectoryEntry schemaRoot, DirectoryEntry extRightsRoot, string currentLdapPath)
         {
-            if (SelectedReport._cache._attributeCache.TryGetValue(guid, out var cachedAttributeEntry))
+            if (SelectedReport.Cache.AttributeCache.TryGetValue(guid, out var cachedAttributeEntry))
             {
                 return cachedAttributeEntry;
             }
 
-            if (SelectedReport._cache._extendedRightsCache.TryGetValue(guid, out cachedAttributeEntry))
+            if (SelectedReport.Cache.ExtendedRightsCache.TryGetValue(guid, out cachedAttributeEntry))
             {
                 return cachedAttributeEntry;
             }
@@ -357,7 +357,7 @@ namespace ADPermissionsReporter.Core
 
             if (resultFound)
             {
-                SelectedReport._cache._attributeCache.TryAdd(guid, entry);
+                SelectedReport.Cache.AttributeCache.TryAdd(guid, entry);
                 return entry;
             }
             else
@@ -365,7 +365,7 @@ namespace ADPermissionsReporter.Core
                 var extendedRight = GetExtendedRightFromGuid(guid, extRightsRoot, currentLdapPath);
                 if (string.Compare(extendedRight.DisplayName, entry.GUID, false) == 0)
                 {
-                    SelectedReport._cache._attributeCache.TryAdd(guid, entry);
+                    SelectedReport.Cache.AttributeCache.TryAdd(guid, entry);
                     return entry;
                 }
                 else
@@ -377,9 +377,9 @@ namespace ADPermissionsReporter.Core
 
         private void LookupSidDetails(Permission CurrentPermissionEntry, string LdapPath, bool GetGroupMembers, List<string> NestedGroupMemberSids)
         {
-            if (SelectedReport._cache._principalCache.ContainsKey(CurrentPermissionEntry.Principal.SidString))
+            if (SelectedReport.Cache.PrincipalCache.ContainsKey(CurrentPermissionEntry.Principal.SidString))
             {
-                CurrentPermissionEntry.Principal = SelectedReport._cache._principalCache[CurrentPermissionEntry.Principal.SidString];
+                CurrentPermissionEntry.Principal = SelectedReport.Cache.PrincipalCache[CurrentPermissionEntry.Principal.SidString];
                 _log.LogDebug(@"SID " + CurrentPermissionEntry.Principal.SidString + " was translated to principal name " + CurrentPermissionEntry.Principal.PrincipalName + " (found in principal details cache)");
                 return;
             }
@@ -456,11 +456,11 @@ namespace ADPermissionsReporter.Core
                 {
                     return;
                 }
-                if (SelectedReport._cache._principalCache.ContainsKey(CurrentPermissionEntry.Principal.SidString))
+                if (SelectedReport.Cache.PrincipalCache.ContainsKey(CurrentPermissionEntry.Principal.SidString))
                 {
                     return;
                 }
-                SelectedReport._cache._principalCache.TryAdd(CurrentPermissionEntry.Principal.SidString, CurrentPermissionEntry.Principal);
+                SelectedReport.Cache.PrincipalCache.TryAdd(CurrentPermissionEntry.Principal.SidString, CurrentPermissionEntry.Principal);
             }
         }
 
@@ -594,9 +594,9 @@ namespace ADPermissionsReporter.Core
 
                         NativeNetwork.DomainControllerInfo domainInfo;
 
-                        if (SelectedReport._cache._DomainDetailsCache.ContainsKey(PrincipalBasicInfo.Domain))
+                        if (SelectedReport.Cache.DomainDetailsCache.ContainsKey(PrincipalBasicInfo.Domain))
                         {
-                            domainInfo = SelectedReport._cache._DomainDetailsCache[PrincipalBasicInfo.Domain];
+                            domainInfo = SelectedReport.Cache.DomainDetailsCache[PrincipalBasicInfo.Domain];
                             _log.LogDebug($@"Completed domain details lookup for domain " + principalDetails.NetBiosDomain + " - found in cache");
                         }
                         else
@@ -604,9 +604,9 @@ namespace ADPermissionsReporter.Core
                             domainInfo = NativeNetwork.GetDomainControllerFromNetbiosDomainName(PrincipalBasicInfo.Domain, DcName);
                             // Default to no flags
                             domainInfo.Flags = 0;
-                            if (!SelectedReport._cache._DomainDetailsCache.ContainsKey(PrincipalBasicInfo.Domain))
+                            if (!SelectedReport.Cache.DomainDetailsCache.ContainsKey(PrincipalBasicInfo.Domain))
                             {
-                                SelectedReport._cache._DomainDetailsCache.TryAdd(PrincipalBasicInfo.Domain, domainInfo);
+                                SelectedReport.Cache.DomainDetailsCache.TryAdd(PrincipalBasicInfo.Domain, domainInfo);
                             }
                         }
                         if (domainInfo == null)
@@ -812,9 +812,9 @@ namespace ADPermissionsReporter.Core
                             {
                                 try
                                 {
-                                    if (SelectedReport._cache._GroupMembersCache.ContainsKey(principalDetails.SidString))
+                                    if (SelectedReport.Cache.GroupMembersCache.ContainsKey(principalDetails.SidString))
                                     {
-                                        principalDetails.GroupMembers = SelectedReport._cache._GroupMembersCache[principalDetails.SidString];
+                                        principalDetails.GroupMembers = SelectedReport.Cache.GroupMembersCache[principalDetails.SidString];
                                     }
                                     else
                                     {
@@ -910,9 +910,9 @@ namespace ADPermissionsReporter.Core
                                     _log.LogError(ex, "Failed to get group members from group " + principalDetails.PrincipalName + " due to the following error: " + ex.Message.Trim());
                                 }
 
-                                if (!SelectedReport._cache._GroupMembersCache.ContainsKey(principalDetails.SidString))
+                                if (!SelectedReport.Cache.GroupMembersCache.ContainsKey(principalDetails.SidString))
                                 {
-                                    SelectedReport._cache._GroupMembersCache.TryAdd(principalDetails.SidString, principalDetails.GroupMembers);
+                                    SelectedReport.Cache.GroupMembersCache.TryAdd(principalDetails.SidString, principalDetails.GroupMembers);
                                 }
                             }
                         }

@@ -18,15 +18,15 @@ namespace ADPermissionsReporter.Models
         /// </summary>
         public class ReportCache
         {
-            public ConcurrentDictionary<string, ADSchemaEntry> _classCache = new(StringComparer.OrdinalIgnoreCase);
-            public ConcurrentDictionary<string, ADSchemaEntry> _extendedRightsCache = new(StringComparer.OrdinalIgnoreCase);
-            public ConcurrentDictionary<string, ADSchemaEntry> _attributeCache = new(StringComparer.OrdinalIgnoreCase);
-            public ConcurrentDictionary<string, ADPrincipal> _principalCache = new(StringComparer.OrdinalIgnoreCase);
-            public ConcurrentDictionary<string, List<GroupMember>> _GroupMembersCache = new(StringComparer.OrdinalIgnoreCase);
-            public ConcurrentDictionary<string, NativeNetwork.DomainControllerInfo> _DomainDetailsCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, ADSchemaEntry> ClassCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, ADSchemaEntry> ExtendedRightsCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, ADSchemaEntry> AttributeCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, ADPrincipal> PrincipalCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, List<GroupMember>> GroupMembersCache = new(StringComparer.OrdinalIgnoreCase);
+            public ConcurrentDictionary<string, NativeNetwork.DomainControllerInfo> DomainDetailsCache = new(StringComparer.OrdinalIgnoreCase);
         }
 
-        public readonly ReportCache _cache = new();
+        public readonly ReportCache Cache = new();
 
         public int Id { get; set; }
         public int ProfileId { get; set; }
