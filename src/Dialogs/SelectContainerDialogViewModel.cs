@@ -40,7 +40,7 @@ namespace ADPermissionsReporter.Dialogs
         {
             if(SelectedLocation is not null)
             {
-                LoadChilds();
+                LoadChildren();
             }
         }
 
@@ -107,7 +107,7 @@ namespace ADPermissionsReporter.Dialogs
 
         #region Commands
         [RelayCommand]
-        private void LoadChilds()
+        private void LoadChildren()
         {
             if (SelectedLocation is null)
                 return;
@@ -204,17 +204,17 @@ namespace ADPermissionsReporter.Dialogs
 
             try
             {
-                using var actDir = Domain.GetDomain(CurrentProfile.GetContext());
-                using (var domainController = actDir.FindDomainController())
+                using var domain = Domain.GetDomain(CurrentProfile.GetContext());
+                using (var domainController = domain.FindDomainController())
                 {
                     domainControllerName = domainController.Name;
                 }
 
-                using (var rootDSE = actDir.GetDirectoryEntry())
+                using (var domainEntry = domain.GetDirectoryEntry())
                 {
                     LocationItems.Add(CreateLocationItem(
-                        actDir.Name,
-                        Convert.ToString(rootDSE.Properties["distinguishedName"].Value)
+                        domain.Name,
+                        Convert.ToString(domainEntry.Properties["distinguishedName"].Value)
                         ));
                 }
             }

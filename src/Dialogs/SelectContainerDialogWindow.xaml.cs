@@ -13,7 +13,7 @@ namespace ADPermissionsReporter.Dialogs
         private void TreeViewAdv_LoadOnDemand(object sender, LoadonDemandEventArgs args)
         {
             args.TreeViewItem.IsSelected = true;
-            (DataContext as SelectContainerDialogViewModel).LoadChildsCommand.Execute(null);
+            (DataContext as SelectContainerDialogViewModel).LoadChildrenCommand.Execute(null);
         }
     }
 }

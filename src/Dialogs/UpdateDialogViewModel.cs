@@ -81,10 +81,9 @@ namespace ADPermissionsReporter.Dialogs
         {
             CanInstall = false;
             IsInstalling = true;
-            var installer = string.Empty;
-            installer = "ADPermissionsReporter_" + VersionText + ".exe";
+            var installer = "ADPermissionsReporter_" + VersionText + ".exe";
             var source = new Uri("https://syverio.com/download/" + installer);
-            string destination = Path.Combine(Path.GetTempPath(), $"{installer}");
+            string destination = Path.Combine(Path.GetTempPath(), installer);
 
             var client = new WebClient();
             client.DownloadProgressChanged += OnDownloadProgressChanged;
@@ -94,10 +93,10 @@ namespace ADPermissionsReporter.Dialogs
 
         private void OnDownloadComplete(object sender, AsyncCompletedEventArgs e)
         {
-            var state = (WebClient)sender;
-            state.DownloadProgressChanged -= OnDownloadProgressChanged;
-            state.DownloadFileCompleted -= OnDownloadComplete;
-            state.Dispose();
+            var client = (WebClient)sender;
+            client.DownloadProgressChanged -= OnDownloadProgressChanged;
+            client.DownloadFileCompleted -= OnDownloadComplete;
+            client.Dispose();
 
             if (e.Error != null)
             {

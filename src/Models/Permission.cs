@@ -82,11 +82,11 @@ namespace ADPermissionsReporter.Models
                     BasicPermissionNames.AddRange(BasicPermissionsList.Select(p => p.Name).ToList());
                     if (AdditionalPermissions != null && AdditionalPermissions.Count > 0)
                     {
-                        foreach (Permission p in AdditionalPermissions)
+                        foreach (Permission additional in AdditionalPermissions)
                         {
-                            if (p.BasicPermissionsList != null)
+                            if (additional.BasicPermissionsList != null)
                             {
-                                BasicPermissionNames.AddRange(p.BasicPermissionsList.Select(p => p.Name));
+                                BasicPermissionNames.AddRange(additional.BasicPermissionsList.Select(p => p.Name));
                             }
                         }
                     }

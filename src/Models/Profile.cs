@@ -120,8 +120,7 @@ public partial class Profile : ObservableObject
 
         if (UseCredentials)
         {
-            var username = Username;
-            return new DirectoryContext(directoryContextType, directoryServer, username, password);
+            return new DirectoryContext(directoryContextType, directoryServer, Username, password);
         }
         else
         {
@@ -152,8 +151,7 @@ public partial class Profile : ObservableObject
             }
 
             // Method 2: Try to get credentials from Windows Credential Manager
-            var credential = CredentialManager.GetCredentials($"ADPermissionsReporter:{Id}", CredentialType.Generic);
-            return credential;
+            return CredentialManager.GetCredentials($"ADPermissionsReporter:{Id}", CredentialType.Generic);
         }
         catch
         {

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using System.DirectoryServices;
 using ADPermissionsReporter.Database;
 using System.Diagnostics.CodeAnalysis;
-using ADPermissionsReporter.Models.Validation;
 using System.Security.AccessControl;
 using NLog.Targets;
 using ADPermissionsReporter.Models;

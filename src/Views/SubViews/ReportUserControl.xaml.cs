@@ -124,7 +124,7 @@ public partial class ReportUserControl : UserControl
 
    private async void mainTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
    {
-      if ((ReportViewModel)DataContext is null) return;
+      if (DataContext is null) return;
       // SelectionChanged bubbles up from child selectors such as the grids, so only tab items in
       // AddedItems are considered.
       TabItemExt? selectedTab = e.AddedItems.OfType<TabItemExt>().FirstOrDefault();

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using AdysTech.CredentialManager;
 
 using ADPermissionsReporter.ViewModels;
-using ADPermissionsReporter.Models.Common;
 
 namespace ADPermissionsReporter.Views.SubViews
 {
