@@ -124,7 +124,7 @@ namespace ADPermissionsReporter.Utils
 				using var root = domain.GetDirectoryEntry();
 				using var searcher = new DirectorySearcher(root)
 				{
-					Filter = $"(objectSid={SidToString(sid)})",
+					Filter = $"(objectSid={SidToLdapFilterValue(sid)})",
 					SearchScope = SearchScope.Subtree,
 					PropertiesToLoad = { "name", "objectClass", "distinguishedName" }
 				};
@@ -153,7 +153,7 @@ namespace ADPermissionsReporter.Utils
 			}
 		}
 
-		private static string SidToString(string sid)
+		private static string SidToLdapFilterValue(string sid)
 		{
 			try
 			{
