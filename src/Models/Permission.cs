@@ -308,12 +308,12 @@ namespace ADPermissionsReporter.Models
                 }
                 else
                 {
-                    List<Permission> cp = [this];
-                    cp.AddRange(AdditionalPermissions);
+                    List<Permission> allPermissions = [this];
+                    allPermissions.AddRange(AdditionalPermissions);
                     // Distinct works on each entry's whole rights string, so overlapping
                     // combinations are not merged flag by flag. The result is sorted
                     // alphabetically, so this entry need not come first.
-                    var ordered = cp.Select(p => p.RawPermissions.ToString()).Distinct().OrderBy(p => p);
+                    var ordered = allPermissions.Select(p => p.RawPermissions.ToString()).Distinct().OrderBy(p => p);
 
                     return (string.Join(", ", ordered));
                 }
